@@ -376,7 +376,7 @@ public partial class MainForm : Form
         }
     }
 
-    private static async Task<string> RequestAiScriptAsync(Uri endpoint, string apiKey, string model, string prompt, CancellationToken token, int timeoutMs)
+    private static async Task<string> RequestAiScriptAsync(Uri endpoint, string apiKey, string model, string prompt, CancellationToken token, int timeoutMs = 120000)
     {
         using (CancellationTokenSource deadline = CancellationTokenSource.CreateLinkedTokenSource(token))
         {

@@ -247,7 +247,7 @@ namespace MirScriptEditor
                 var replacement = new TextBox { Text = "", Left = 96, Top = 80, Width = 640, Anchor = AnchorStyles.Left | AnchorStyles.Right | AnchorStyles.Top, Parent = dialog };
                 int top = 114;
                 new Label { Text = "扩展名", AutoSize = true, Left = 154, Top = top + 3, Parent = dialog };
-                var extensions = new TextBox { Text = "AOO", Left = 210, Top = top, Width = 130, Anchor = AnchorStyles.Left | AnchorStyles.Top, Parent = dialog };
+                var extensions = new TextBox { Text = "txt", Left = 210, Top = top, Width = 130, Anchor = AnchorStyles.Left | AnchorStyles.Top, Parent = dialog };
                 var browse = new Button { Text = "...", Width = 30, Left = 746, Top = 12, Anchor = AnchorStyles.Right | AnchorStyles.Top, Parent = dialog };
                 var backup = new CheckBox { Text = "写入时保留 .bak", Left = 12, Top = top, Width = 132, Checked = true, Anchor = AnchorStyles.Left | AnchorStyles.Top, Parent = dialog };
                 var summary = new Label { Left = 356, Top = top + 3, Width = 520, Text = "先预览替换结果。", Anchor = AnchorStyles.Left | AnchorStyles.Right | AnchorStyles.Top, Parent = dialog };
@@ -295,15 +295,16 @@ namespace MirScriptEditor
                 };
                 preview.Click += async delegate {
                     setBusy(true); pending = null;
-                    var query = new DiskReplaceQuery { Root = root.Text.Trim(), Find = find.Text.Trim(), Replacement = replacement.Text, Extensions = extensions.Text.Trim() };
+                    try {
+                    // The query validates its inputs, so a bad one is reported by the catch below.
+                    var query = new DiskReplaceQuery(root.Text.Trim(), find.Text.Trim(), replacement.Text, extensions.Text.Trim());
                     // The paths of open tabs are captured on the UI thread before the worker
                     // starts, so the worker never touches the tabs.
                     var open = new HashSet<string>(OpenTabPaths(), StringComparer.OrdinalIgnoreCase);
-                    try {
                         var result = await Task.Run(() => ScanDiskReplace(query, open));
                         // The result is discarded if the inputs now differ from the snapshot taken
                         // at the start, or if another preview already set pending.
-                        if (IsDisposed || dialog.IsDisposed || pending != null || !object.Equals(query.Snapshot(), new DiskReplaceQuery { Root = root.Text.Trim(), Find = find.Text.Trim(), Replacement = replacement.Text, Extensions = extensions.Text.Trim() })) return;
+                        if (IsDisposed || dialog.IsDisposed || pending != null || !object.Equals(query.Snapshot(), new DiskReplaceQuery(root.Text.Trim(), find.Text.Trim(), replacement.Text, extensions.Text.Trim()))) return;
                         display(result); pending = query;
                         int changed = result.Count(delegate(DiskReplaceRow row) { return row.State == "待替换"; });
                         summary.Text = "扫描 " + result.Count + " 个脚本文件，" + changed + " 个可替换。";

@@ -144,6 +144,9 @@ namespace MirScriptEditor
             _mainSplit = new SplitContainer { Dock = DockStyle.Fill, Orientation = Orientation.Vertical, FixedPanel = FixedPanel.Panel1, SplitterWidth = 5 };
 
             BuildLeftSidebar();
+            BuildAddrBar();
+            _addrBar.Dock = DockStyle.Top; _addrBar.Height = 34;
+            _resourcePage.Controls.Add(_addrBar);
             _navTree.AfterExpand += (s, e) => SyncDirectoryWatches();
             _navTree.AfterCollapse += (s, e) => SyncDirectoryWatches();
             _directoryRefresh.Tick += (s, e) => RefreshChangedDirectories();
@@ -369,7 +372,7 @@ namespace MirScriptEditor
             _status.Items.Add(_gotoSearchProgress);
         }
 
-        private void Navigate(string path)
+        private void Navigate(string path, bool keepForward = false)
         {
             // A path that names a file opens it in the editor and leaves the folder history
             // untouched.
@@ -380,15 +383,15 @@ namespace MirScriptEditor
                 return;
             }
             if (!Directory.Exists(path)) return;
-            if (_back.Count > 0 && _back[_back.Count - 1] != _curPath)
+            if (!string.IsNullOrEmpty(_curPath) && (_back.Count == 0 || _back[_back.Count - 1] != _curPath))
             {
                 _back.Add(_curPath);
                 // History keeps at most 100 entries, and the oldest is dropped first.
                 if (_back.Count > 100) _back.RemoveAt(0);
             }
 
-            // Any new navigation invalidates the forward history.
-            _fwd.Clear();
+            // Any new navigation invalidates the forward history; stepping back or forward keeps it.
+            if (!keepForward) _fwd.Clear();
             // The stored path is normalised, while the label shows the text as given.
             _curPath = Path.GetFullPath(path);
             // Entering a folder clears any list filter left from the previous folder.
@@ -410,7 +413,7 @@ namespace MirScriptEditor
             // Clearing the current path before Navigate means the folder being left was already
             // pushed to forward and is not compared against again.
             _curPath = "";
-            Navigate(p);
+            Navigate(p, true);
         }
 
         private void NavFwd()
@@ -418,7 +421,7 @@ namespace MirScriptEditor
             if (_fwd.Count == 0) return;
             string p = _fwd[_fwd.Count - 1];
             _fwd.RemoveAt(_fwd.Count - 1);
-            Navigate(p);
+            Navigate(p, true);
         }
 
         private void NavUp()

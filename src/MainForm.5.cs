@@ -123,50 +123,6 @@ namespace MirScriptEditor
             _variableJob = null;
             if (job != null) job.Cancel();
         }
-        private async void StartVariableQuery()
-        {
-            var path = _variableDirectory.Text.Trim();
-            var engine = SelectedEngineText;
-            ResetVariableQuery("查询中...");
-            var job = new CancellationTokenSource();
-            _variableJob = job;
-            _variableStart.Enabled = false;
-            _variableCancel.Enabled = true;
-            try
-            {
-                var scan = await Task.Run(delegate { return ScanVariableUsage(path, engine, job.Token); }, job.Token);
-                if (!ReferenceEquals(_variableJob, job)) return;
-                _variableScan = scan;
-                ShowVariableLists();
-                var skipped = scan.Skipped == 0 ? "" : "，跳过 " + scan.Skipped;
-                _variableStatus.Text = "已查询 Envir 内 " + scan.Files + " 个脚本文件" + skipped + "。";
-            }
-            catch (OperationCanceledException)
-            {
-            }
-            catch (IOException ex)
-            {
-                _variableStatus.Text = "扫描失败：" + ex.Message;
-            }
-            catch (UnauthorizedAccessException ex)
-            {
-                _variableStatus.Text = "扫描失败：" + ex.Message;
-            }
-            catch (System.Security.SecurityException ex)
-            {
-                _variableStatus.Text = "扫描失败：" + ex.Message;
-            }
-            finally
-            {
-                if (ReferenceEquals(_variableJob, job))
-                {
-                    job.Dispose();
-                    _variableJob = null;
-                    _variableStart.Enabled = true;
-                    _variableCancel.Enabled = false;
-                }
-            }
-        }
         private static bool IsVariableLink(FileAttributes attrs)
         {
             return (attrs & FileAttributes.ReparsePoint) != 0;

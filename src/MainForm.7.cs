@@ -203,11 +203,6 @@ namespace MirScriptEditor
             }
         }
 
-        sealed class VersionDiscoveryResult
-        {
-            internal readonly List<KeyValuePair<string, string>> Versions = new List<KeyValuePair<string, string>>();
-            internal int Skipped;
-        }
         sealed class DiskReplaceQuery
         {
             public readonly string Root, Find, Replacement;
@@ -232,6 +227,23 @@ namespace MirScriptEditor
                     this.Extensions.Add(value);
                 }
                 if (this.Extensions.Count == 0) throw new ArgumentException("请至少指定一种扩展名。");
+            }
+
+            // A copy whose extension set cannot be changed through the original.
+            public DiskReplaceQuery Snapshot()
+            {
+                return new DiskReplaceQuery(Root, Find, Replacement, string.Join(" ", Extensions));
+            }
+
+            public override bool Equals(object obj)
+            {
+                DiskReplaceQuery other = obj as DiskReplaceQuery;
+                return other != null && Root == other.Root && Find == other.Find && Replacement == other.Replacement && Extensions.SetEquals(other.Extensions);
+            }
+
+            public override int GetHashCode()
+            {
+                return (Root + "\0" + Find + "\0" + Replacement).GetHashCode();
             }
         }
         sealed class DiskReplaceRow
@@ -554,13 +566,13 @@ namespace MirScriptEditor
         sealed partial class DocumentSearchWindow : Form
         {
             readonly MainForm owner;
-            readonly TextBox query, replacement;
-            readonly CheckBox regex, wrap;
-            readonly Label replaceLabel, status, replacementHint;
-            readonly Button current, all;
-            readonly TabControl tabs;
-            readonly Panel body;
-            readonly Button prev, next;
+            readonly TextBox query = new TextBox(), replacement = new TextBox();
+            readonly CheckBox regex = new CheckBox(), wrap = new CheckBox();
+            readonly Label replaceLabel = new Label(), status = new Label(), replacementHint = new Label();
+            readonly Button current = new Button(), all = new Button();
+            readonly TabControl tabs = new TabControl();
+            readonly Panel body = new Panel();
+            readonly Button prev = new Button(), next = new Button();
             WeakReference lastBox;
             string lastText;
             int zeroIndex;

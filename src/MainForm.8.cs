@@ -422,7 +422,7 @@ namespace MirScriptEditor
                 {
                     // Create only the absent suffix before taking the handle.
                     if (create && !SyncAttributes(current).HasValue) Directory.CreateDirectory(current);
-                    SafeFileHandle h = SyncOpenDirectory(current, 0x80U, 3U, IntPtr.Zero,
+                    SafeFileHandle h = UpdatePackage.CreateFileW(current, 0x80U, 3U, IntPtr.Zero,
                         3U, 0x02200000U, IntPtr.Zero);
                     if (h.IsInvalid)
                     {

@@ -274,21 +274,9 @@ namespace MirScriptEditor
         {
             try
             {
-                RemoteUpdateManifest manifest = await Task.Run(delegate { return UpdatePackage.RequestLatest(); });
-                if (manifest == null || !manifest.VersionGreaterThanCurrent()) return;
-                _updates.Remote = manifest;
-                _updates.Notice = "发现新版本 " + manifest.Version + "：" + (string.IsNullOrWhiteSpace(manifest.Message) ? "请查看更新日志中的说明。" : manifest.Message);
-                // The log is fetched separately when the manifest carries none, or when its log
-                // time equals the new version.
-                if (manifest.Log.Length == 0 || (manifest.LogTime != null && manifest.LogTime == manifest.Version))
-                {
-                    _updates.LoadingLog = true;
-                    _updates.LogError = "";
-                    try { _updates.Log = await Task.Run(delegate { return UpdatePackage.RequestLogArray(); }); }
-                    catch (Exception exception) { _updates.LogError = exception.Message; }
-                    finally { _updates.LoadingLog = false; }
-                }
-                ShowUpdateDialog(false);
+                // The shared UpdateState does the check; the dialog opens only for a newer version.
+                await _updates.CheckAsync();
+                if (_updates.HasUpdate) ShowUpdateDialog(false);
             }
             catch { }
         }
@@ -299,43 +287,8 @@ namespace MirScriptEditor
             using (UpdateDialog dialog = new UpdateDialog(_updates))
             {
                 _updateDialog = dialog;
-                if (check)
-                    dialog.Shown += async delegate
-                    {
-                        try
-                        {
-                            RemoteUpdateManifest manifest = await Task.Run(delegate { return UpdatePackage.RequestLatest(); });
-                            if (manifest == null)
-                            {
-                                _updates.Checked = false;
-                                _updates.Notice = "检查更新失败，请稍后重试。";
-                            }
-                            else if (!manifest.VersionGreaterThanCurrent())
-                            {
-                                _updates.Checked = false;
-                                _updates.Notice = "没有发现更新，当前版本功能已是最新版。";
-                            }
-                            else
-                            {
-                                _updates.Remote = manifest;
-                                _updates.Notice = "有新版本可用，请及时更新。" + Environment.NewLine + "版本：" + manifest.Version + Environment.NewLine + "更新内容：" + manifest.Message;
-                                if (manifest.Log.Length == 0 || (manifest.LogTime != null && manifest.LogTime == manifest.Version))
-                                {
-                                    _updates.LoadingLog = true;
-                                    _updates.LogError = "";
-                                    try { _updates.Log = await Task.Run(delegate { return UpdatePackage.RequestLogArray(); }); }
-                                    catch (Exception exception) { _updates.LogError = exception.Message; }
-                                    finally { _updates.LoadingLog = false; }
-                                }
-                            }
-                        }
-                        catch
-                        {
-                            _updates.Checked = false;
-                            _updates.Notice = "检查更新失败，请稍后重试。";
-                        }
-                        dialog.RefreshDisplay();
-                    };
+                // The dialog renders the shared state through its Changed event.
+                if (check) dialog.Shown += async delegate { await _updates.CheckAsync(); };
                 try
                 {
                     // Only an OK result hands over a prepared update; the dialog reference is

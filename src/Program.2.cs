@@ -13,6 +13,7 @@ using System.Windows.Forms;
 using System.Web.Script.Serialization;
 
 [assembly: AssemblyVersion("2.7.10.0")]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("MirScriptEditor.Tests")]
 
 namespace MirScriptEditor {
     public partial class MainForm {
@@ -375,7 +376,7 @@ namespace MirScriptEditor {
             var search = new Button { Text = "搜索", AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink };
             var replace = new Button { Text = "全局替换", AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink };
             options.Controls.AddRange(new Control[] { byName, byText, search, replace });
-            replace.Click += (s, e) => ShowReplaceDialog();
+            replace.Click += (s, e) => ShowDiskReplace(folder.Text.Trim(), keyword.Text.Trim());
             var results = new ListView { Dock = DockStyle.Fill, View = View.Details,
                 VirtualMode = true, FullRowSelect = true, MultiSelect = false };
             results.Columns.Add("文件名", 110); results.Columns.Add("完整路径", 320);

@@ -68,7 +68,7 @@ namespace MirScriptEditor
                 await Task.Yield();
                 try
                 {
-                    const string address = ManifestAddress;
+                    string address = ManifestAddress;
                     Tuple<Manifest, bool> result = await Task.Run(delegate
                     {
                         Manifest manifest = _fetch(UpdateAddress(address));
@@ -108,7 +108,8 @@ namespace MirScriptEditor
         /// The assembly version is what gets compared against the manifest version.
         /// </summary>
         internal static readonly Version CurrentVersion = typeof(UpdateDialog).Assembly.GetName().Version;
-        const string ManifestAddress = "http://203.0.113.10:28888/editor/latest.json";
+        // MIRSCRIPTEDITOR_UPDATE_URL points the check at another server, such as a local stand-in.
+        static readonly string ManifestAddress = Environment.GetEnvironmentVariable("MIRSCRIPTEDITOR_UPDATE_URL") ?? "http://203.0.113.10:28888/editor/latest.json";
         readonly UpdateState _state;
         readonly TextBox _result;
         readonly Button _check, _download, _prepare, _close;

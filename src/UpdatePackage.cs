@@ -47,7 +47,7 @@ namespace MirScriptEditor {
         private static extern uint GetFileAttributesW(string path);
         
         [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
-        private static extern Microsoft.Win32.SafeHandles.SafeFileHandle CreateFileW(
+        internal static extern Microsoft.Win32.SafeHandles.SafeFileHandle CreateFileW(
             string path, uint access, uint share, IntPtr attributes, uint disposition, uint flags, IntPtr template);
         
         [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
