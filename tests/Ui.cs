@@ -22,8 +22,21 @@ internal static class Ui
         return dir;
     }
 
+    // Mono keeps one control for posting async continuations, owned by the first thread that
+    // made a window, so every window test runs on this one STA thread.
+    static readonly System.Collections.Concurrent.BlockingCollection<Action> Work = new System.Collections.Concurrent.BlockingCollection<Action>();
+    static readonly Thread UiThread = StartUiThread();
+
+    static Thread StartUiThread()
+    {
+        Thread thread = new Thread(() => { foreach (Action work in Work.GetConsumingEnumerable()) work(); }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        return thread;
+    }
+
     /// <summary>
-    /// Runs body on an STA thread. conf.ini and the per-user data folder point into a temp
+    /// Runs body on the UI thread. conf.ini and the per-user data folder point into a temp
     /// folder, so tests never touch a real configuration.
     /// </summary>
     public static void Run(Action<string> body)
@@ -32,7 +45,8 @@ internal static class Ui
         // The update check goes to this machine, where nothing answers on port 9.
         Environment.SetEnvironmentVariable("MIRSCRIPTEDITOR_UPDATE_URL", "http://127.0.0.1:9/editor/latest.json");
         Exception failure = null;
-        Thread thread = new Thread(() =>
+        ManualResetEventSlim done = new ManualResetEventSlim();
+        Work.Add(() =>
         {
             string oldConfig = ConfigManager.ConfigPath, oldData = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
             ConfigManager.ConfigPath = Path.Combine(home, "conf.ini");
@@ -44,11 +58,10 @@ internal static class Ui
                 ConfigManager.ConfigPath = oldConfig;
                 Environment.SetEnvironmentVariable("XDG_DATA_HOME", oldData);
                 foreach (Form form in new List<Form>(OpenForms())) form.Dispose();
+                done.Set();
             }
         });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        if (!thread.Join(TimeSpan.FromMinutes(3))) throw new TimeoutException("window test did not finish");
+        if (!done.Wait(TimeSpan.FromMinutes(3))) throw new TimeoutException("window test did not finish");
         if (failure != null) throw new Exception("window test failed: " + failure.Message, failure);
     }
 
