@@ -86,6 +86,18 @@ public class AiTests
             Ui.Get<TextBox>(ai, "_endpoint").Text = "api.example.com";
             ((Task)Ui.Call(ai, "SendAsync")).Wait();
             Assert.StartsWith("请填写完整的接口地址", status.Text);
+
+            // A target whose file changed on disk since it was loaded is not sent.
+            SampleServer version = new SampleServer(home);
+            Ui.Get<ConfigManager>(form, "_cfg").CurServerDir = version.Root;
+            string file = version.Write("Mir200/Envir/QuestDiary/Common.txt", "[@done]\r\n");
+            form.OpenFileExternal(file);
+            Ui.Call(ai, "RemoveTarget");
+            Ui.Call(ai, "AddCurrent");
+            File.AppendAllText(file, "#ACT\r\n");
+            Ui.Get<TextBox>(ai, "_endpoint").Text = "http://127.0.0.1:9/v1/chat/completions";
+            ((Task)Ui.Call(ai, "SendAsync")).Wait();
+            Assert.StartsWith("目标 A 的磁盘内容与编辑器加载时不一致", status.Text);
         });
     }
 }
