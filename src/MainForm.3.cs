@@ -195,6 +195,7 @@ namespace MirScriptEditor
                     catch (IOException) { }
                     catch (UnauthorizedAccessException) { }
                 }
+                if (_fileListSort != null) Sort(_fileListSort);
                 foreach (ListViewItem it in _fileList.Items)
                 {
                     string tag = it.Tag as string;
@@ -254,6 +255,7 @@ namespace MirScriptEditor
         private void SetView(System.Windows.Forms.View v) { _fileList.View = v; }
         private void Sort(string field)
         {
+            _fileListSort = field;
             List<ListViewItem> list = new List<ListViewItem>();
             foreach (ListViewItem it in _fileList.Items) { list.Add(it); }
             _fileList.BeginUpdate();
@@ -387,8 +389,10 @@ namespace MirScriptEditor
 
         private void SelectAndEdit(string path)
         {
+            // The list is shown only in the search dialog; an edit begun while it is hidden never
+            // ends and would hold off the folder refresh for good.
             foreach (ListViewItem it in _fileList.Items)
-                if (String.Equals(it.Tag as string, path, StringComparison.OrdinalIgnoreCase)) { it.Selected = true; it.Focused = true; it.BeginEdit(); break; }
+                if (String.Equals(it.Tag as string, path, StringComparison.OrdinalIgnoreCase)) { it.Selected = true; it.Focused = true; if (_fileList.Visible) it.BeginEdit(); break; }
         }
 
         private void CreateTextFile()
@@ -455,7 +459,7 @@ namespace MirScriptEditor
         {
             // This rejects empty names, trailing dots or spaces, invalid characters and reserved
             // device names, with or without an extension; for example "con.txt" is rejected.
-            return name.Length != 0 && !name.EndsWith(".", StringComparison.Ordinal) && !name.EndsWith(" ", StringComparison.Ordinal) && name.IndexOfAny(Path.GetInvalidFileNameChars()) < 0 && !System.Text.RegularExpressions.Regex.IsMatch(name, @"^(?:CON|PRN|AUX|NUL|COM[0-9¹²³]|LPT[0-9¹²³]) *(?:\.|$)", System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.CultureInvariant);
+            return name.Length != 0 && !name.EndsWith(".", StringComparison.Ordinal) && !name.EndsWith(" ", StringComparison.Ordinal) && name.IndexOfAny(InvalidResourceNameChars) < 0 && !System.Text.RegularExpressions.Regex.IsMatch(name, @"^(?:CON|PRN|AUX|NUL|COM[0-9¹²³]|LPT[0-9¹²³]) *(?:\.|$)", System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.CultureInvariant);
         }
 
         private void RenameItem() { RenameFile(SelectedResourcePath(), null); }
