@@ -350,6 +350,7 @@ namespace MirScriptEditor
                             part = ScriptPart.Dialogue;
                             continue;
                         case "#ELSEACT":
+                            FinishScriptTrade(sectionIssues, trade);
                             trade = null;
                             part = ScriptPart.ElseActions;
                             continue;
