@@ -15,7 +15,7 @@ public class CheckTests
     [Fact]
     public void DropRateCheckRunsWhenAVersionIsChosenAndJumpsToTheLine()
     {
-        WithMainForm((form, home) =>
+        Ui.WithMainForm((form, home) =>
         {
             // A clean version gives no window.
             ChooseVersion(form, new SampleServer(home, "Clean").Root);
@@ -49,7 +49,7 @@ public class CheckTests
     [Fact]
     public void ScriptCheckListsTheVersionsFaultsAndJumpsToTheLine()
     {
-        WithMainForm((form, home) =>
+        Ui.WithMainForm((form, home) =>
         {
             SampleServer server = new SampleServer(home);
             // @done is defined in QuestDiary/Common.txt, which is read after this file.
@@ -87,7 +87,7 @@ public class CheckTests
     [Fact]
     public void CheckBarShowsProgressAndCancels()
     {
-        WithMainForm((form, home) =>
+        Ui.WithMainForm((form, home) =>
         {
             Ui.Get<ConfigManager>(form, "_cfg").CurServerDir = new SampleServer(home).Root;
             using (Ui.Dialogs dialogs = new Ui.Dialogs(f => DialogResult.OK))
@@ -193,36 +193,6 @@ public class CheckTests
     /// Exceptions of window messages are kept as Program.Main keeps them (logged, the window
     /// stays); only the Win32 calls Mono lacks (stubs/ not yet there) may raise them.
     /// </summary>
-    static void WithMainForm(Action<MainForm, string> body)
-    {
-        Ui.WithMainForm((form, home) =>
-        {
-            List<Exception> errors = new List<Exception>();
-            ThreadExceptionEventHandler keep = (sender, e) => errors.Add(e.Exception);
-            Application.ThreadException += keep;
-            WindowsFormsSynchronizationContext.AutoInstall = false;
-            SynchronizationContext.SetSynchronizationContext(new FormContext(form));
-            try { body(form, home); }
-            finally
-            {
-                WindowsFormsSynchronizationContext.AutoInstall = true;
-                Application.ThreadException -= keep;
-                foreach (TabPage page in new List<TabPage>(Ui.Get<Dictionary<TabPage, bool>>(form, "_tabDirty").Keys))
-                    Ui.Get<Dictionary<TabPage, bool>>(form, "_tabDirty")[page] = false;
-            }
-            Assert.All(errors, e => Assert.IsType<EntryPointNotFoundException>(e));
-        });
-    }
-
-    sealed class FormContext : SynchronizationContext
-    {
-        readonly Control control;
-        public FormContext(Control control) { this.control = control; }
-        public override void Post(SendOrPostCallback d, object state) { control.BeginInvoke(d, state); }
-        public override void Send(SendOrPostCallback d, object state) { control.Invoke(d, state); }
-        public override SynchronizationContext CreateCopy() { return this; }
-    }
-
     static List<string> Script(string text, params string[] otherLabels)
     {
         HashSet<string> labels = new HashSet<string>(otherLabels, StringComparer.OrdinalIgnoreCase);

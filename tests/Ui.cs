@@ -70,16 +70,28 @@ internal static class Ui
     {
         Run(home =>
         {
-            using (MainForm form = new MainForm())
+            // Errors in window events fail the test, as Program.Main logs them instead of closing.
+            List<Exception> errors = new List<Exception>();
+            ThreadExceptionEventHandler keep = (sender, e) => errors.Add(e.Exception);
+            Application.ThreadException += keep;
+            try
             {
-                form.WindowState = FormWindowState.Normal;
-                form.Show();
-                Pump(300);
-                body(form, home);
-                // Nothing asks about unsaved edits while the test closes the window.
-                foreach (TabPage page in new List<TabPage>(Get<Dictionary<TabPage, bool>>(form, "_tabDirty").Keys))
-                    Get<Dictionary<TabPage, bool>>(form, "_tabDirty")[page] = false;
+                using (MainForm form = new MainForm())
+                {
+                    form.WindowState = FormWindowState.Normal;
+                    form.Show();
+                    Pump(300);
+                    try { body(form, home); }
+                    finally
+                    {
+                        // Nothing asks about unsaved edits while the test closes the window.
+                        foreach (TabPage page in new List<TabPage>(Get<Dictionary<TabPage, bool>>(form, "_tabDirty").Keys))
+                            Get<Dictionary<TabPage, bool>>(form, "_tabDirty")[page] = false;
+                    }
+                }
             }
+            finally { Application.ThreadException -= keep; }
+            if (errors.Count != 0) throw new Exception("error in a window event", errors[0]);
         });
     }
 
