@@ -37,7 +37,7 @@ namespace MirScriptEditor
           && SyncDirectory(Path.Combine(envir, "Envir"));
     }
 
-    static string SyncPrefix(string dir) { return dir.TrimEnd('\\') + "\\"; }
+    static string SyncPrefix(string dir) { return dir.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar; }
 
     // Classifies the target as missing, identical or different; a different file gets a digest for later comparison.
     void SyncInspect(SyncRow row, string text, out Encoding encoding)
