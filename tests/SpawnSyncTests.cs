@@ -26,17 +26,6 @@ public class SpawnSyncTests
         return path;
     }
 
-    // Mono's WindowsFormsSynchronizationContext posts to a control made on the first window
-    // thread of the process, which an earlier test has ended, so a BackgroundWorker started
-    // here would never complete; this one posts to the form's own thread. Every new control
-    // installs Mono's context again unless AutoInstall is off.
-    sealed class FormContext : SynchronizationContext
-    {
-        readonly Control control;
-        public FormContext(Control control) { this.control = control; }
-        public override void Post(SendOrPostCallback d, object state) { control.BeginInvoke(d, state); }
-    }
-
     static IEnumerable<Control> All(Control parent)
     {
         foreach (Control child in parent.Controls)
@@ -103,8 +92,6 @@ public class SpawnSyncTests
             form.OpenFileExternal(path);
             TabPage page = Ui.Get<TabControl>(form, "_centerTabs").SelectedTab;
 
-            WindowsFormsSynchronizationContext.AutoInstall = false;
-            SynchronizationContext.SetSynchronizationContext(new FormContext(form));
             int step = 0;
             var states = new Dictionary<string, string>();
             string result = null;
@@ -136,8 +123,7 @@ public class SpawnSyncTests
                 }
                 return null;
             }))
-                try { Ui.Call(form, "SyncDocument", page); }
-                finally { WindowsFormsSynchronizationContext.AutoInstall = true; }
+                Ui.Call(form, "SyncDocument", page);
 
             Assert.Equal("处理 2 项，失败 0 项", result);
             Assert.Equal(new Dictionary<string, string> { { different.Root, "不同" }, { missing.Root, "缺失" } }, states);

@@ -62,6 +62,7 @@ internal static class Ui
             }
         });
         if (!done.Wait(TimeSpan.FromMinutes(3))) throw new TimeoutException("window test did not finish");
+        try { Directory.Delete(home, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
         if (failure != null) throw new Exception("window test failed: " + failure.Message, failure);
     }
 
