@@ -88,58 +88,6 @@ namespace MirScriptEditor
             }
         }
 
-        private async void RefreshVersions(bool force)
-        {
-            if (IsDisposed || Disposing) return;
-            if (string.IsNullOrEmpty(_curPath)) { _versionStatus.Text = "请先选择磁盘，再扫描版本。"; return; }
-            string root = Path.GetPathRoot(Path.GetFullPath(_curPath));
-            // A rescan of the same disk is skipped when a scan is already running, or when force
-            // is false. In that case only the current-version mark is refreshed, and only if no
-            // scan is in flight.
-            if (SyncEqual(root, _versionDisk) && (_versionDiscovery != null || !force)) { if (_versionDiscovery == null) MarkCurrentVersion(); return; }
-            CancelVersionDiscovery();
-            _versionDisk = root;
-            _versionList.Items.Clear();
-            _versionStatus.Text = "正在扫描 " + root + " …";
-            using (var cts = _versionDiscovery = new CancellationTokenSource())
-            {
-                var token = cts.Token;
-                try
-                {
-                    var result = await Task.Run(() => DiscoverVersions(root, token), token);
-                    // Results are applied only by the scan that still owns _versionDiscovery. A
-                    // newer scan started during the await cancels and replaces this one, so its
-                    // results must not land in the list.
-                    if (!ReferenceEquals(_versionDiscovery, cts) || IsDisposed || Disposing) return;
-                    _versionList.BeginUpdate();
-                    try
-                    {
-                        var items = new ListViewItem[result.Versions.Count];
-                        for (int i = 0; i < items.Length; i++)
-                        {
-                            var it = result.Versions[i];
-                            // Each row shows the value first and then the key; the key is also
-                            // kept in Tag and the tooltip.
-                            items[i] = new ListViewItem(new[] { it.Value, it.Key }) { Name = it.Value, Tag = it.Key, ToolTipText = it.Key };
-                        }
-                        _versionList.Items.AddRange(items);
-                        MarkCurrentVersion();
-                    }
-                    finally { _versionList.EndUpdate(); }
-                    _versionStatus.Text = root + " 找到 " + result.Versions.Count + " 个版本" +
-                        (result.Skipped == 0 ? "。" : "，跳过 " + result.Skipped + " 项（链接或不可访问）。");
-                }
-                catch (OperationCanceledException) { }
-                catch (Exception ex)
-                {
-                    // Clearing _versionDisk makes the next refresh of the same disk scan again
-                    // instead of taking the early-return path.
-                    if (ReferenceEquals(_versionDiscovery, cts) && !IsDisposed && !Disposing) { _versionDisk = null; _versionStatus.Text = "无法扫描当前盘：" + ex.Message; }
-                }
-                finally { if (ReferenceEquals(_versionDiscovery, cts)) _versionDiscovery = null; }
-            }
-        }
-
         private void ShowDiskSearch()
         {
             // Only one search tab exists at a time; asking again selects the existing tab.

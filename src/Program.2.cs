@@ -313,6 +313,7 @@ namespace MirScriptEditor {
         }
 
         async void LoadVersionDisk(bool force) {
+            if (String.IsNullOrEmpty(_curPath)) { _versionStatus.Text = "请先选择磁盘，再扫描版本。"; return; }
             string disk = Path.GetPathRoot(Path.GetFullPath(_curPath)), old = _versionDisk;
             // Without force a scan of the same drive is skipped, so revisiting the version tab
             // reuses the list.
@@ -325,9 +326,9 @@ namespace MirScriptEditor {
             _versionStatus.Text = String.Format("正在搜索 {0} 中的版本…", disk);
             var cts = new CancellationTokenSource(); _versionDiscovery = cts;
             try {
-                // The drive root is joined with a separator so the scan starts at "D:\" and not
-                // the current directory of drive "D:".
-                var r = await Task.Run(() => DiscoverVersions(_versionDisk + Path.DirectorySeparatorChar, cts.Token), cts.Token);
+                // The drive root already ends with a separator ("D:\", "/"), so the scan starts
+                // there and not at the current directory of drive "D:".
+                var r = await Task.Run(() => DiscoverVersions(disk, cts.Token), cts.Token);
                 // The await resumes on the UI thread; results are dropped if a newer scan replaced
                 // this token, the version disk was cleared, or the resource root has since moved
                 // to another drive.
