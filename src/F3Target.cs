@@ -250,13 +250,13 @@ namespace MirScriptEditor
         }
 
         /// <summary>
-        /// Only drive-letter roots on drives that are not network drives count as local. UNC paths
-        /// and relative paths fail here.
+        /// Only drive-letter roots (or "/" under Mono) on drives that are not network drives count
+        /// as local. UNC paths and relative paths fail here.
         /// </summary>
         private static bool LocalPath(string path)
         {
             string root = Path.GetPathRoot(path);
-            return root != null && Regex.IsMatch(root, @"^[A-Z]:\\$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant) &&
+            return root != null && Regex.IsMatch(root, @"^(?:[A-Z]:\\|/)$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant) &&
                 !(new DriveInfo(root).DriveType == DriveType.Network);
         }
 
@@ -267,7 +267,7 @@ namespace MirScriptEditor
         /// </summary>
         private static bool CanCreateTextFile(string root, string path)
         {
-            if (path == null || root == null || !path.StartsWith(root.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase)
+            if (path == null || root == null || !path.StartsWith(root.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)
                 || !PlainTextExtension(path, true) || !Directory.Exists(root)) return false;
 
             // Other exceptions, such as access denied, propagate to TryResolve's handlers rather
@@ -361,7 +361,7 @@ namespace MirScriptEditor
         private static bool ContainsPath(string root, string path)
         {
             return string.Equals(root, path, StringComparison.OrdinalIgnoreCase) ||
-                path.StartsWith(root.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase);
+                path.StartsWith(root.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>
@@ -600,7 +600,7 @@ namespace MirScriptEditor
                     return false;
                 }
                 // Keeps ".." inside list entries or CALL paths from leaving Envir.
-                if (!target.StartsWith(env.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase)) return false;
+                if (!target.StartsWith(env.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) return false;
                 if ((lowerFile == "usercmd.txt" || lowerFile == "usercmds.txt") && !HasLabel(target, label))
                 {
                     // Follow the file that actually defines the selected label.
@@ -615,7 +615,7 @@ namespace MirScriptEditor
                     string questRoot = Path.Combine(env, folder);
                     // Creation is offered only under the specific quest folder, and never for
                     // monster drop files.
-                    if (folder == "MonItems" || !Directory.Exists(env) || !target.StartsWith(questRoot.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase))
+                    if (folder == "MonItems" || !Directory.Exists(env) || !target.StartsWith(questRoot.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                     {
                         // Missing monster drop files are not offered for creation.
                         return false;

@@ -448,8 +448,8 @@ namespace MirScriptEditor
             if (SyncEqual(full, root))
                 return ".";
             // Paths outside the version root, or through a link, yield null. Checking root plus
-            // "\\" avoids matching a sibling such as "Server2" against root "Server".
-            if (!full.StartsWith(root + "\\", StringComparison.OrdinalIgnoreCase) || !IsVariablePathUnlinked(full))
+            // a separator avoids matching a sibling such as "Server2" against root "Server".
+            if (!full.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) || !IsVariablePathUnlinked(full))
                 return null;
             string envir = VariableEnvir(version).TrimEnd('\\', '/');
             if (SyncEqual(full, envir))
@@ -457,7 +457,7 @@ namespace MirScriptEditor
             // Paths under Envir are stored relative to OftenEnvirPath, so they still resolve if
             // Envir is located differently for another version. For example, "<envir>\\Npc\\a.txt"
             // becomes OftenEnvirPath + "\\Npc\\a.txt".
-            if (full.StartsWith(envir + "\\", StringComparison.OrdinalIgnoreCase))
+            if (full.StartsWith(envir + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 return OftenEnvirPath + full.Substring(envir.Length);
             // For example, root "D:\\S" and full "D:\\S\\Mir200\\x.txt" give "Mir200\\x.txt".
             return full.Substring(root.Length + 1);
@@ -598,7 +598,7 @@ namespace MirScriptEditor
                 return version;
             if (SyncEqual(path, OftenEnvirPath))
                 return VariableEnvir(version);
-            if (path.StartsWith(OftenEnvirPath + "\\", StringComparison.OrdinalIgnoreCase))
+            if (path.StartsWith(OftenEnvirPath + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 return Path.Combine(VariableEnvir(version), path.Substring(OftenEnvirPath.Length + 1));
             return Path.Combine(version, path);
         }
