@@ -42,15 +42,15 @@ namespace MirScriptEditor
             // alive, the tab is still open with the same name, path and GOTO section, and the
             // selected version root is unchanged. Without these checks a stale result could be
             // opened against a different tab or version.
-            var canNavigate = new Func<bool>(() => !IsDisposed && Tag.FindTab(source) >= 0 && MainTab.TabPages.Contains(source) && source.Text == Path.GetFileName(sourcePath) && _tabPath.GetValueOrDefault(source) == sourcePath &&
+            var canNavigate = new Func<bool>(() => !IsDisposed && Tag.FindTab(source) >= 0 && MainTab.TabPages.Contains(source) && source.Text.TrimEnd(' ', '*') == DocumentName(sourcePath) && _tabPath.GetValueOrDefault(source) == sourcePath &&
                 _tabEditor.ContainsKey(source) && ScriptJumpHeader(ButtonOps.GetGotoSection(source.Name, source.Text)?.Section) == header && ResolveSelectedVersionRoot(_cfg.CurServerDir) == root);
             try
             {
                 ShowGotoSearchStatus(header);
                 var matches = await Task.Run(() => FindScriptJumpMatches(root, header, buffers, search.Token), search.Token);
-                // A result that arrives after the source tab or version changed is dropped without
-                // a message.
-                if (!canNavigate()) return;
+                // A result that arrives after a cancel, or after the source tab or version changed,
+                // is dropped without a message.
+                if (search.IsCancellationRequested || !canNavigate()) return;
                 ShowGotoSearchStatus(null);
                 if (matches.Count == 0) { MessageBox.Show(this, "本脚本和当前版本的其他脚本中未找到 " + header + "。", "GOTO 跳转"); return; }
                 var target = ConfirmGotoMatch(header, matches);
