@@ -346,7 +346,7 @@ namespace MirScriptEditor
 
         void ShowServerDialog()
         {
-            using (Form dlg = new Form { Text = "服务端设置", Size = new Size(480, 260), StartPosition = FormStartPosition.CenterParent,
+            using (Form dlg = new Form { Text = "服务端设置", ClientSize = new Size(480, 250), StartPosition = FormStartPosition.CenterParent,
                 FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false })
             {
                 TextBox txt = new TextBox { Location = new Point(10, 35), Width = 390, Text = _cfg.CurServerDir };
@@ -358,6 +358,7 @@ namespace MirScriptEditor
                 };
                 ListBox lb = new ListBox { Location = new Point(10, 75), Width = 460, Height = 130 };
                 foreach (string srv in _cfg.ServerList) lb.Items.Add(srv);
+                lb.DoubleClick += (s, e) => { if (lb.SelectedIndex >= 0) { txt.Text = (string)lb.SelectedItem; dlg.DialogResult = DialogResult.OK; } };
                 Button btnAdd = new Button { Text = "添加", Location = new Point(10, 215), Width = 60 };
                 btnAdd.Click += (s, e) => {
                     using (FolderBrowserDialog fbd = new FolderBrowserDialog()) {
