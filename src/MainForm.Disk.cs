@@ -402,7 +402,7 @@ namespace MirScriptEditor
                 case "P": case "D": case "M": case "I": case "J": case "Z": return 99;
                 case "N": case "S": case "G": case "A": return 999;
                 case "U": case "T": return lf ? 499 : 254;
-                case FlagType: min = 1; return lf ? 65535 : 1999;
+                case FlagType: min = lf ? 1 : 0; return lf ? 65535 : 1999;
                 case ButtonType: return 999;
                 case IconType: return lf ? 99 : 49;
                 case TimerType: case TimerExType: min = 1; return 99;
