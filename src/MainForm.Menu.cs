@@ -232,6 +232,7 @@ namespace MirScriptEditor {
     // Parameter headers are rebuilt only on an engine change; a plugin-only change just
     // re-highlights every open editor.
     foreach(EditorBox eb in _tabEditor.Values){if(_cfg.Engine!=previousEngine)eb.RefreshParameterHeader();eb.HighlightNow();}
+    foreach(TabPage page in _tabEditor.Keys)foreach(Control c in page.Controls)if(c is FuncPanel)((FuncPanel)c).LoadCommandTree();
     if(CurTextBox!=null)CurTextBox.Focus();
    };
    engine.SelectedIndexChanged+=basicSelectionChanged;plugin.SelectedIndexChanged+=basicSelectionChanged;
