@@ -30,31 +30,6 @@ public class SettingsTests
         return null;
     }
 
-    /// <summary>
-    /// Ui.WithMainForm, where a failing body leaves no unsaved tab to ask about. Until the native
-    /// stand-in provides user32 SendMessageW, the editor's gutter paint throws
-    /// EntryPointNotFoundException; without a handler Mono then ends the modal dialogs these jobs
-    /// open. Those are set aside here, and any other exception raised on the window thread fails
-    /// the test.
-    /// </summary>
-    static void WithForm(Action<MainForm, string> body)
-    {
-        Ui.WithMainForm((form, home) =>
-        {
-            List<Exception> faults = new List<Exception>();
-            System.Threading.ThreadExceptionEventHandler handler = (s, e) => { if (!(e.Exception is EntryPointNotFoundException)) faults.Add(e.Exception); };
-            Application.ThreadException += handler;
-            try { body(form, home); }
-            finally
-            {
-                Application.ThreadException -= handler;
-                Dictionary<TabPage, bool> dirty = Ui.Get<Dictionary<TabPage, bool>>(form, "_tabDirty");
-                foreach (TabPage page in dirty.Keys.ToList()) dirty[page] = false;
-            }
-            Assert.Empty(faults);
-        });
-    }
-
     static Button Button(Control root, string text) { return Find<Button>(root, b => b.Text == text); }
 
     /// <summary>Clicks once the dialog's timer tick is over, so a dialog it opens gets answered too.</summary>
@@ -102,7 +77,7 @@ public class SettingsTests
     [Fact]
     public void SystemSettingsSaveWritesConfAndAppliesEverywhere()
     {
-        WithForm((form, home) =>
+        Ui.WithMainForm((form, home) =>
         {
             ConfigManager cfg = Ui.Get<ConfigManager>(form, "_cfg");
             cfg.Scheme.EditorBackColor = Color.FromArgb(255, 255, 200);
@@ -144,7 +119,7 @@ public class SettingsTests
     [Fact]
     public void EveryEngineGivesCompletionHelpAndColoursAndMapInfoHelp()
     {
-        WithForm((form, home) =>
+        Ui.WithMainForm((form, home) =>
         {
             form.OpenFileExternal(Write(home, "npc.txt", "[@main]\r\n#IF\r\nCHECKLEVEL 10\r\n"));
             EditorBox editor = Ui.Get<EditorBox>(form, "CurEditor");
@@ -173,7 +148,7 @@ public class SettingsTests
     [Fact]
     public void CommandManagerRefusesEmptyNameAddsOverridesAndDeletes()
     {
-        WithForm((form, home) =>
+        Ui.WithMainForm((form, home) =>
         {
             int stage = 0;
             bool staleEdit = false;
@@ -223,7 +198,7 @@ public class SettingsTests
     [Fact]
     public void FunctionPanelFollowsSettingsInsertsCommandsAndOpensFiles()
     {
-        WithForm((form, home) =>
+        Ui.WithMainForm((form, home) =>
         {
             ConfigManager cfg = Ui.Get<ConfigManager>(form, "_cfg");
             SampleServer server = new SampleServer(home);
@@ -264,7 +239,7 @@ public class SettingsTests
     [Fact]
     public void TagsAndSnippetsInsertAtTheCaretAndTheManagerSaves()
     {
-        WithForm((form, home) =>
+        Ui.WithMainForm((form, home) =>
         {
             RichTextBox box = Ui.Get<RichTextBox>(form, "CurTextBox");
             box.Text = "x";
@@ -310,7 +285,7 @@ public class SettingsTests
     [Fact]
     public void PaletteInsertsTheCodeAndStepRenumbersTheColumn()
     {
-        WithForm((form, home) =>
+        Ui.WithMainForm((form, home) =>
         {
             EditorBox editor = Ui.Get<EditorBox>(form, "CurEditor");
             RichTextBox box = editor.TextBox;
@@ -464,7 +439,7 @@ public class SettingsTests
     [Fact]
     public void MalformedSnippetFileIsReportedAndNothingIsInserted()
     {
-        WithForm((form, home) =>
+        Ui.WithMainForm((form, home) =>
         {
             string path = (string)Ui.Call(typeof(MainForm), "QuickListPath", false);
             Directory.CreateDirectory(Path.GetDirectoryName(path));
