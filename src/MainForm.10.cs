@@ -268,7 +268,7 @@ namespace MirScriptEditor
                 var preview = new Button { Text = "预览", Width = 72, Left = 626, Top = 525, Anchor = AnchorStyles.Right | AnchorStyles.Bottom, Parent = dialog };
                 var apply = new Button { Text = "应用替换", Width = 86, Left = 704, Top = 525, Anchor = AnchorStyles.Right | AnchorStyles.Bottom, Enabled = false, Parent = dialog };
                 var close = new Button { Text = "关闭", Width = 72, Left = 790, Top = 525, Anchor = AnchorStyles.Right | AnchorStyles.Bottom, DialogResult = DialogResult.Cancel, Parent = dialog };
-                var inputs = new[] { root, find, replacement };
+                var inputs = new[] { root, find, replacement, extensions };
                 browse.Click += delegate {
                     using (var folder = new FolderBrowserDialog { SelectedPath = root.Text, ShowNewFolderButton = false })
                         if (folder.ShowDialog(dialog) == DialogResult.OK) root.Text = folder.SelectedPath;
@@ -330,9 +330,10 @@ namespace MirScriptEditor
                         ReloadDiskFileTabs(open);
                         int done = result.Count(delegate(DiskReplaceRow row) { return row.State == "已替换"; });
                         // Skipped rows are counted from the plan, meaning rows that were never
-                        // waiting, while failures come from the commit result.
+                        // waiting, while the waiting rows the commit skipped or failed come from
+                        // its result.
                         int skipped = plan.Count(delegate(DiskReplaceRow row) { return row.State != "待替换"; });
-                        int failed = result.Count(delegate(DiskReplaceRow row) { return row.State == "失败"; });
+                        int failed = result.Count(delegate(DiskReplaceRow row) { return row.State != "已替换"; }) - skipped;
                         summary.Text = "已完成 " + done + " 个；跳过/失败 " + (skipped + failed) + " 个。";
                         pending = null; apply.Enabled = false;
                     } catch (OperationCanceledException) { summary.Text = "应用已取消。"; }

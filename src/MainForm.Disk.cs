@@ -19,14 +19,17 @@ namespace MirScriptEditor
         // === File identity and protection ===
 
         /// <summary>
-        /// Opens the file for reading with the given share flags (1 read, 2 write, 4 delete). The
-        /// stream's finalizer is suppressed, so the handle lives until the caller disposes it.
+        /// Opens the file for reading with the given share flags (1 read, 2 write, 4 delete). A
+        /// link or folder is opened itself, not followed, so its attributes tell what it is. The
+        /// handle lives until the caller disposes it.
         /// </summary>
         private static SafeFileHandle OpenDiskReplaceFile(string path, uint share)
         {
-            FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read, (FileShare)share);
-            GC.SuppressFinalize(stream);
-            return stream.SafeFileHandle;
+            SafeFileHandle handle = UpdatePackage.CreateFileW(path, 0x80000000U, share, IntPtr.Zero, 3U, 0x02200000U, IntPtr.Zero);
+            if (!handle.IsInvalid) return handle;
+            int error = Marshal.GetLastWin32Error();
+            handle.Dispose();
+            throw new Win32Exception(error);
         }
 
         private static DiskReplaceFileInfo ReadDiskReplaceInfo(SafeFileHandle handle)

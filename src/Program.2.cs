@@ -438,7 +438,7 @@ namespace MirScriptEditor {
                 // active changed and leaves the buttons to the new search.
                 if (active != null) active.Cancel();
                 var cts = new CancellationTokenSource(); active = cts;
-                search.Enabled = replace.Enabled = false;
+                replace.Enabled = false;
                 // Results are cleared before the search so the list never shows rows indexed into
                 // an old list.
                 results.VirtualListSize = 0; paths = new List<string>();
