@@ -58,17 +58,6 @@ public class DiskReplaceTests
         return states;
     }
 
-    // Mono posts every await continuation through one control, made by the first window thread
-    // of the process; each test runs on a thread of its own, so the control is made anew here.
-    static void OwnAsyncContinuations()
-    {
-        FieldInfo field = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static);
-        if (field == null) return;
-        Control control = new Control();
-        control.CreateControl();
-        field.SetValue(null, control);
-    }
-
     static void MakeDirty(MainForm form, string path)
     {
         form.OpenFileExternal(path);
@@ -82,7 +71,6 @@ public class DiskReplaceTests
     {
         Ui.WithMainForm((form, home) =>
         {
-            OwnAsyncContinuations();
             string dir = Path.Combine(home, "scripts"), slow = Path.Combine(home, "slow");
             string gbk = Write(dir, "gbk.txt", "[@main]\r\n欢迎来到比奇城\r\n", Gbk);
             string utf8 = Write(dir, "sub/utf8.txt", "比奇 UTF-8", Utf8);
@@ -126,7 +114,6 @@ public class DiskReplaceTests
     {
         Ui.WithMainForm((form, home) =>
         {
-            OwnAsyncContinuations();
             string dir = Path.Combine(home, "scripts");
             string gbk = Write(dir, "gbk.txt", "[@main]\r\n欢迎来到比奇城\r\n", Gbk);
             string utf8 = Write(dir, "sub/utf8.txt", "比奇 UTF-8 比奇", Utf8);
