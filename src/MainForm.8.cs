@@ -303,7 +303,7 @@ namespace MirScriptEditor
                         // The whole text is replaced through SelectedText rather than by setting
                         // Text, presumably to keep the change undoable. Nothing is touched when no
                         // match changed the text.
-                        if (result != text) { rich.SelectAll(); rich.SelectedText = result; }
+                        if (result != text) { rich.Select(0, rich.TextLength); rich.SelectedText = result; }
                         Forget();
                         status.Text = "替换了 " + count + " 处。";
                         return;

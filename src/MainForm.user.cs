@@ -365,8 +365,9 @@ namespace MirScriptEditor
       string oldText = text.Substring(start, end - start), newText;
       if (align)
       {
+        // The measuring box needs its window: without one Mono measures every width as 0.
         using (RichTextBox measure = new RichTextBox { Font = box.Font, WordWrap = false, ZoomFactor = box.ZoomFactor })
-          newText = TidyLines(oldText, true, measure);
+        { measure.CreateControl(); newText = TidyLines(oldText, true, measure); }
       }
       else newText = TidyLines(oldText, false, null);
       if (oldText == newText) return;
