@@ -31,6 +31,9 @@ namespace MirScriptEditor {
             new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
         private static readonly PropertyInfo ZipAttributes =
             typeof(ZipArchiveEntry).GetProperty("ExternalAttributes");
+        // Mono outside Windows has no Windows ACLs (no WindowsIdentity.User, no GetAccessControl):
+        // there the stage is made private (mode 0700) by the Win32 stand-in's CreateDirectoryW.
+        private static readonly bool WindowsAcls = Environment.OSVersion.Platform != PlatformID.Unix;
         private bool _disposed;
         
         [StructLayout(LayoutKind.Sequential)]
@@ -208,14 +211,15 @@ namespace MirScriptEditor {
                 throw new Win32Exception(Marshal.GetLastWin32Error());
             const uint persistentAcls = 0x00000008;
             // 0x8 is FILE_PERSISTENT_ACLS. Without it the private ACL below would not be stored.
-            if ((flags & persistentAcls) == 0) throw new IOException("安装卷不支持持久 ACL，无法安全暂存更新。");
-            SecurityIdentifier currentUser = CurrentUser();
+            if (WindowsAcls && (flags & persistentAcls) == 0) throw new IOException("安装卷不支持持久 ACL，无法安全暂存更新。");
+            SecurityIdentifier currentUser = WindowsAcls ? CurrentUser() : null;
             DirectorySecurity rules = new DirectorySecurity();
-            rules.SetOwner(currentUser);
+            if (WindowsAcls) rules.SetOwner(currentUser);
             // Inheritance is cut off and no inherited rules are kept, so only the two explicit
             // rules below apply.
             rules.SetAccessRuleProtection(true, false);
-            foreach (SecurityIdentifier sid in new SecurityIdentifier[] { currentUser, SystemSid }) {
+            // Without Windows ACLs the empty protected descriptor only asks for a private folder.
+            foreach (SecurityIdentifier sid in WindowsAcls ? new SecurityIdentifier[] { currentUser, SystemSid } : new SecurityIdentifier[0]) {
                 rules.AddAccessRule(new FileSystemAccessRule(sid, FileSystemRights.FullControl,
                     InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.None,
                     AccessControlType.Allow));
@@ -243,6 +247,7 @@ namespace MirScriptEditor {
         
         internal static void EnsurePrivateDirectory(string path) {
             EnsureOrdinaryPath(path);
+            if (!WindowsAcls) return;
             SecurityIdentifier currentUser = CurrentUser();
             DirectorySecurity security = Directory.GetAccessControl(path, AccessControlSections.Access | AccessControlSections.Owner);
             IdentityReference owner = security.GetOwner(typeof(SecurityIdentifier));

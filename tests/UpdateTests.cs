@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
@@ -9,17 +10,24 @@ using Xunit;
 
 public class UpdateTests : IClassFixture<UpdateTests.StandIn>
 {
-    /// <summary>stubs/update_server.py on a free port, serving the built exe one revision up.</summary>
+    /// <summary>stubs/update_server.py on free ports, serving the built exe one revision up, once as
+    /// signed and once with a changed ZIP (--tamper zip).</summary>
     public sealed class StandIn : IDisposable
     {
-        public readonly string Address;
-        readonly Process server;
+        public readonly string Address, TamperedZipAddress;
+        readonly Process server, tampered;
 
         public StandIn()
         {
+            server = Serve("", out Address);
+            tampered = Serve(" --tamper zip", out TamperedZipAddress);
+        }
+
+        static Process Serve(string options, out string address)
+        {
             string bin = AppDomain.CurrentDomain.BaseDirectory;
-            server = Process.Start(new ProcessStartInfo("python3", "stubs/update_server.py \"" + Path.Combine(bin, "MirScriptEditor.exe")
-                + "\" --notes 本地测试更新 --version-bump --port 0")
+            Process server = Process.Start(new ProcessStartInfo("python3", "stubs/update_server.py \"" + Path.Combine(bin, "MirScriptEditor.exe")
+                + "\" --notes 本地测试更新 --version-bump --port 0" + options)
             {
                 WorkingDirectory = Path.GetFullPath(Path.Combine(bin, "../../../..")),
                 UseShellExecute = false, RedirectStandardOutput = true, StandardOutputEncoding = Encoding.UTF8, RedirectStandardError = true
@@ -27,10 +35,11 @@ public class UpdateTests : IClassFixture<UpdateTests.StandIn>
             server.BeginErrorReadLine(); // its request log
             string line;
             while ((line = server.StandardOutput.ReadLine()) != null && !line.Contains("manifest")) { }
-            Address = line.Substring(line.IndexOf("http"));
+            address = line.Substring(line.IndexOf("http"));
+            return server;
         }
 
-        public void Dispose() { server.Kill(); server.Dispose(); }
+        public void Dispose() { foreach (Process p in new[] { server, tampered }) { p.Kill(); p.Dispose(); } }
     }
 
     readonly StandIn standIn;
@@ -56,21 +65,32 @@ public class UpdateTests : IClassFixture<UpdateTests.StandIn>
         Assert.Equal(2, changes);
     }
 
-    [Fact]
-    public void ChangedManifestOrPackageIsRefused()
+    static UpdateDialog.Manifest Fetch(string address)
     {
-        var manifest = (UpdateDialog.Manifest)Ui.Call(typeof(UpdateDialog), "FetchManifest", new Uri(standIn.Address));
+        return (UpdateDialog.Manifest)Ui.Call(typeof(UpdateDialog), "FetchManifest", new Uri(address));
+    }
+
+    /// <summary>What 下载并更新 runs: the stage is private to this user; a changed ZIP leaves none.</summary>
+    [Fact]
+    public void DownloadStagesTheSignedPackageAndRefusesAChangedOne()
+    {
+        UpdateDialog.Manifest manifest = Fetch(standIn.Address);
         Assert.True(UpdatePackage.IsTrusted(manifest));
         Assert.False(UpdatePackage.IsTrusted(UpdateDialog.ParseManifest(manifest.RawJson.Replace("本地测试更新", "本地测试更新!"))));
 
-        var zip = new MemoryStream();
-        Ui.Call(typeof(UpdatePackage), "DownloadZip", manifest.Url, zip, null);
-        Ui.Call(typeof(UpdatePackage), "VerifyZip", zip, manifest, Stopwatch.StartNew());
-        zip.Position = zip.Length / 2;
-        int b = zip.ReadByte();
-        zip.Position--;
-        zip.WriteByte((byte)(b ^ 1));
-        Assert.Throws<InvalidDataException>(() => Ui.Call(typeof(UpdatePackage), "VerifyZip", zip, manifest, Stopwatch.StartNew()));
+        string installDir = Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath);
+        using (UpdatePackage stage = UpdatePackage.Download(manifest))
+        {
+            Assert.Equal(new[] { "manifest.json", "package.zip", "payload.exe" },
+                Array.ConvertAll(Directory.GetFiles(stage.DirectoryPath), Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
+            Process stat = Process.Start(new ProcessStartInfo("stat", "-c %a \"" + stage.DirectoryPath + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
+            Assert.Equal("700", stat.StandardOutput.ReadToEnd().Trim());
+        }
+        Assert.Empty(Directory.GetDirectories(installDir, ".mir-update-*"));
+
+        InvalidDataException refused = Assert.Throws<InvalidDataException>(() => UpdatePackage.Download(Fetch(standIn.TamperedZipAddress)));
+        Assert.Equal("ZIP 的 SHA-256 与已签名的清单不一致。", refused.Message);
+        Assert.Empty(Directory.GetDirectories(installDir, ".mir-update-*"));
     }
 
     static string Json(string version = "9.0.0.0", string url = "http://127.0.0.1/u.zip", string sha = "ab", string notes = "n")
