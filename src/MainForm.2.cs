@@ -424,6 +424,15 @@ namespace MirScriptEditor
             Navigate(p, true);
         }
 
+        /// <summary>Alt+←, Alt+→ and Alt+↑ in the explorer run the address bar's buttons.</summary>
+        private bool NavKey(KeyEventArgs e)
+        {
+            Action nav = e.KeyData == (Keys.Alt | Keys.Left) ? NavBack : e.KeyData == (Keys.Alt | Keys.Right) ? NavFwd
+                : e.KeyData == (Keys.Alt | Keys.Up) ? (Action)NavUp : null;
+            if (nav != null) { nav(); e.Handled = true; }
+            return nav != null;
+        }
+
         private void NavUp()
         {
             // At a drive root GetParent returns null. That exception, like any I/O error, is

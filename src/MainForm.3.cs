@@ -367,6 +367,7 @@ namespace MirScriptEditor
         private void FileList_KeyDown(object sender, KeyEventArgs e)
         {
             if (e.KeyCode == Keys.Return) { FileList_DoubleClick(sender, EventArgs.Empty); e.Handled = true; return; }
+            if (NavKey(e)) return;
             if (e.KeyCode == Keys.F2) { RenameItem(); return; }
             if (e.KeyCode == Keys.Delete) { DeleteItem(); return; }
             if (e.KeyCode == Keys.Back) { NavUp(); return; }

@@ -51,6 +51,7 @@ namespace MirScriptEditor {
             _navTree.BeforeExpand += NavTree_BeforeExpand;
             _navTree.NodeMouseDoubleClick += NavTree_DoubleClick;
             _navTree.KeyDown += (s, e) => { if (e.KeyData == Keys.F2) { RenameItem(); e.SuppressKeyPress = true; } };
+            _navTree.KeyDown += (s, e) => NavKey(e);
             var treeMenu = new ContextMenuStrip();
             treeMenu.Items.Add("定位文件", null, (s, e) => RevealInExplorer(_navTree.SelectedNode.Tag as string));
             _navTree.NodeMouseClick += (s, e) => { if (e.Button == MouseButtons.Right && e.Node.Tag is string) {

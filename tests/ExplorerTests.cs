@@ -136,6 +136,12 @@ public class ExplorerTests
             foreach (string step in new[] { "←", "←", "→", "→", "↑", "←" }) { button(step).PerformClick(); steps.Add(at()); }
             Assert.Equal(new[] { b, a, b, c, a, c }, steps.ToArray());
             Assert.Equal(c, Ui.Get<Label>(form, "_addrLabel").Text);
+            // The same through Alt+←, Alt+→ and Alt+↑, in the tree and in the file list.
+            Control tree = Ui.Get<TreeView>(form, "_navTree"), files = Ui.Get<ListView>(form, "_fileList");
+            steps.Clear();
+            foreach (var key in new[] { Tuple.Create(tree, Keys.Left), Tuple.Create(files, Keys.Right), Tuple.Create(tree, Keys.Up) })
+            { Ui.Call(key.Item1, "OnKeyDown", new KeyEventArgs(Keys.Alt | key.Item2)); steps.Add(at()); }
+            Assert.Equal(new[] { b, c, a }, steps.ToArray());
 
             // 转到文件夹: a double-click on the address.
             using (Ui.Dialogs d = new Ui.Dialogs(f => { TextBox box = Find<TextBox>(f); if (box != null) box.Text = b; return DialogResult.OK; }))
