@@ -299,6 +299,7 @@ namespace MirScriptEditor
             _fileList.BeforeLabelEdit += (sender, e) => { _editingFileLabel = !e.CancelEdit; };
             _fileList.AfterLabelEdit += FileList_AfterLabelEdit;
             _fileList.KeyDown += FileList_KeyDown;
+            _fileList.PreviewKeyDown += (s, e) => { if (e.Alt && (e.KeyCode == Keys.Left || e.KeyCode == Keys.Right || e.KeyCode == Keys.Up)) e.IsInputKey = true; };
             _fileList.ContextMenuStrip = BuildFileContextMenu();
         }
 

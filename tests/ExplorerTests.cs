@@ -140,7 +140,11 @@ public class ExplorerTests
             Control tree = Ui.Get<TreeView>(form, "_navTree"), files = Ui.Get<ListView>(form, "_fileList");
             steps.Clear();
             foreach (var key in new[] { Tuple.Create(tree, Keys.Left), Tuple.Create(files, Keys.Right), Tuple.Create(tree, Keys.Up) })
-            { Ui.Call(key.Item1, "OnKeyDown", new KeyEventArgs(Keys.Alt | key.Item2)); steps.Add(at()); }
+            {
+                // Mono raises the file list's KeyDown for Alt+arrows only when PreviewKeyDown marks them as input keys.
+                if (key.Item1 == files) { var preview = new PreviewKeyDownEventArgs(Keys.Alt | key.Item2); Ui.Call(files, "OnPreviewKeyDown", preview); Assert.True(preview.IsInputKey); }
+                Ui.Call(key.Item1, "OnKeyDown", new KeyEventArgs(Keys.Alt | key.Item2)); steps.Add(at());
+            }
             Assert.Equal(new[] { b, c, a }, steps.ToArray());
 
             // 转到文件夹: a double-click on the address.
