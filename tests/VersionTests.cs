@@ -229,6 +229,8 @@ public class VersionTests
             Assert.Equal(1, Ui.Get<TabControl>(form, "_rootTabs").SelectedIndex);
 
             Config(form).CurServerDir = sample.Root;
+            // A long script without [@done] keeps the search running when F4 returns.
+            sample.Write("Mir200/Envir/QuestDiary/Long.txt", string.Concat(Enumerable.Repeat("#SAY\r\n", 400000)));
             // An unsaved tab searches like a saved one.
             Box(form).Select(Box(form).TextLength, 0);
             Box(form).SelectedText = "\r\n";
