@@ -404,8 +404,8 @@ namespace MirScriptEditor
                 {
                 }
             }
-            // Snapshots what was read so a full save writes server paths only if they changed, and
-            // otherwise leaves the file's values untouched.
+            // Snapshots what was read so a full save writes server paths only if they changed since
+            // the last load or save, and otherwise leaves the file's values untouched.
             loadedServerDir = CurServerDir;
             loadedServerList = string.Join("|", ServerList.ToArray());
         }
@@ -413,6 +413,9 @@ namespace MirScriptEditor
         public void Save(int width, int height, int state)
         {
             SaveIni(width, height, state, false, false, false);
+            // What a full save wrote becomes the snapshot, so a later change back is written too.
+            loadedServerDir = CurServerDir;
+            loadedServerList = string.Join("|", ServerList.ToArray());
         }
 
         internal void SaveEngineSelection()

@@ -414,7 +414,7 @@ namespace MirScriptEditor
                     {
                         owner.EndColumn(); return false;
                     }
-                    int pt = m.LParam.ToInt32();
+                    int pt = (int)m.LParam.ToInt64();
                     owner.SelectColumn(new Point((short)pt, (short)(pt >> 16)), begin);
                     owner._columnDragging = m.Msg != 0x0202;
                     // Mouse capture is kept while dragging, so a release outside the control still

@@ -18,6 +18,7 @@ namespace MirScriptEditor
 
         private TreeView _cmdTree;
         private TextBox _cmdSearch;
+        private ToolTip _cmdTip;
 
         private TreeView _resTree;
         private ListBox _oftenList;
@@ -278,11 +279,10 @@ namespace MirScriptEditor
         {
             if (e.Node.Tag is CommandInfo cmd)
             {
-                // A new ToolTip is created on each click.
-                ToolTip tip = new ToolTip();
-                tip.ShowAlways = true;
+                // One ToolTip serves every click and is released with the tree.
+                if (_cmdTip == null) { _cmdTip = new ToolTip(); _cmdTip.ShowAlways = true; _cmdTree.Disposed += (s, a) => _cmdTip.Dispose(); }
                 string msg = $"{cmd.Name}\n分类: {cmd.Category}\n语法: {cmd.Syntax}\n说明: {cmd.Description}";
-                tip.SetToolTip(_cmdTree, msg);
+                _cmdTip.SetToolTip(_cmdTree, msg);
             }
         }
 

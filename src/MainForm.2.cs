@@ -412,9 +412,12 @@ namespace MirScriptEditor
             _back.RemoveAt(_back.Count - 1);
             if (!string.IsNullOrEmpty(_curPath)) _fwd.Add(_curPath);
             // Clearing the current path before Navigate means the folder being left was already
-            // pushed to forward and is not compared against again.
+            // pushed to forward and is not compared against again. A folder gone since leaves the
+            // current one in place.
+            string left = _curPath;
             _curPath = "";
             Navigate(p, true);
+            if (_curPath.Length == 0) _curPath = left;
         }
 
         private void NavFwd()

@@ -360,7 +360,9 @@ namespace MirScriptEditor
             if (!CanModifyResourceFile(oldPath)) { e.CancelEdit = true; return; }
             if (!IsResourceFileName(e.Label)) { e.CancelEdit = true; return; }
             string newPath = Path.Combine(Path.GetDirectoryName(oldPath), e.Label);
-            try { File.Move(oldPath, newPath); RefreshList(); }
+            // The rebuilt list already shows the new name, so the edit is cancelled: the control
+            // would otherwise write the label onto whatever item now sits at the old index.
+            try { File.Move(oldPath, newPath); RefreshList(); e.CancelEdit = true; }
             catch (Exception ex) { MessageBox.Show("重命名失败: " + ex.Message); e.CancelEdit = true; }
         }
 
@@ -383,7 +385,8 @@ namespace MirScriptEditor
             int i = 1;
             string path = Path.Combine(_curPath, name);
             while (Directory.Exists(path)) { path = Path.Combine(_curPath, name + " (" + (i++) + ")"); }
-            Directory.CreateDirectory(path);
+            try { Directory.CreateDirectory(path); }
+            catch (Exception ex) { MessageBox.Show(this, "新建文件夹失败：" + ex.Message, "新建文件夹"); return; }
             RefreshList();
             SelectAndEdit(path);
         }

@@ -196,10 +196,10 @@ namespace MirScriptEditor
                 Button btnR = new Button { Text = "替换下一个", Location = new Point(10, 72), Width = 100 };
                 Button btnA = new Button { Text = "全部替换", Location = new Point(120, 72), Width = 100 };
                 btnR.Click += (s, e) => {
-                    // Replace only when the selection is the current match. After the assignment
-                    // the caret sits at the end of the inserted text, so the next search starts
-                    // past it.
-                    if (CurTextBox.SelectedText.Equals(t1.Text, StringComparison.OrdinalIgnoreCase)) CurTextBox.SelectedText = t2.Text;
+                    // Replace only when the selection is the current match of a non-empty search.
+                    // After the assignment the caret sits at the end of the inserted text, so the
+                    // next search starts past it.
+                    if (t1.Text.Length > 0 && CurTextBox.SelectedText.Equals(t1.Text, StringComparison.OrdinalIgnoreCase)) CurTextBox.SelectedText = t2.Text;
                     int idx = CurTextBox.Text.IndexOf(t1.Text, CurTextBox.SelectionStart, StringComparison.OrdinalIgnoreCase);
                     if (idx >= 0) { CurTextBox.Select(idx, t1.Text.Length); CurTextBox.ScrollToCaret(); }
                 };

@@ -23,6 +23,11 @@ public class ConfigManagerTests
             Assert.Equal(900, loaded.WinWidth);
             Assert.Equal(dir, loaded.CurServerDir);
             Assert.Equal(new[] { dir }, loaded.ServerList.ToArray());
+            // A server removed again after a full save is dropped from the file by the next one.
+            cfg.ServerList.Clear();
+            cfg.Save(900, 700, 0);
+            loaded.Load();
+            Assert.Empty(loaded.ServerList);
         }
         finally { ConfigManager.ConfigPath = old; Directory.Delete(dir, true); }
     }

@@ -146,6 +146,11 @@ public class ExplorerTests
                 Ui.Call(key.Item1, "OnKeyDown", new KeyEventArgs(Keys.Alt | key.Item2)); steps.Add(at());
             }
             Assert.Equal(new[] { b, c, a }, steps.ToArray());
+            // Back to a folder deleted since keeps the current folder.
+            string gone = Path.Combine(home, "gone"); Directory.CreateDirectory(gone);
+            Ui.Call(form, "Navigate", gone, false); Ui.Call(form, "Navigate", a, false); Directory.Delete(gone);
+            button("←").PerformClick();
+            Assert.Equal(a, at());
 
             // 转到文件夹: a double-click on the address.
             using (Ui.Dialogs d = new Ui.Dialogs(f => { TextBox box = Find<TextBox>(f); if (box != null) box.Text = b; return DialogResult.OK; }))
@@ -185,6 +190,13 @@ public class ExplorerTests
             Assert.True(Directory.Exists(Path.Combine(dir, "新建文件夹")), "folder");
             // The folder refresh is not held off by an edit the hidden list can never finish.
             Assert.False(Ui.Get<bool>(form, "_editingFileLabel"));
+            // An inline rename moves the file and cancels the edit, as the rebuilt list shows the name.
+            ListView files = Ui.Get<ListView>(form, "_fileList");
+            string inline = Write(dir, "e.txt"); Ui.Call(form, "RefreshList");
+            int row = 0; while ((string)files.Items[row].Tag != inline) row++;
+            var edit = new LabelEditEventArgs(row, "f.txt");
+            Ui.Call(form, "FileList_AfterLabelEdit", files, edit);
+            Assert.True(File.Exists(Path.Combine(dir, "f.txt")) && edit.CancelEdit, "inline rename");
             Menu(form, "程序", "新建 → 文本文档");
             Assert.Equal(count + 1, tabs.TabCount);
             Assert.Null(Ui.Get<Dictionary<TabPage, string>>(form, "_tabPath")[tabs.SelectedTab]);
