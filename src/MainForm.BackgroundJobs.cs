@@ -28,15 +28,15 @@ public partial class MainForm : Form
             {
                 try
                 {
-                    bv job = new bv();
-                    job.uy = this;
-                    job.uz = this.um;
+                    DiskReplacePreviewJob job = new DiskReplacePreviewJob();
+                    job.scope = this;
+                    job.window = this.window;
                     job.query = new DiskReplaceQuery(this.root.Text, this.find.Text, this.replacement.Text, this.extensions.Text);
                     // Open editor tabs are snapshotted on the UI thread before the background job
                     // starts, so the job does not read controls.
-                    job.open = this.un.SnapshotDiskReplaceTabs();
+                    job.open = this.owner.SnapshotDiskReplaceTabs();
                     this.summary.Text = "正在预览…";
-                    List<DiskReplaceRow> result = await Task.Run<List<DiskReplaceRow>>(new Func<List<DiskReplaceRow>>(job.va));
+                    List<DiskReplaceRow> result = await Task.Run(job.Scan);
                     // pending is set only after the preview succeeds; RunReplace acts only on a
                     // query that has a finished preview.
                     this.pending = job.query;
@@ -78,16 +78,16 @@ public partial class MainForm : Form
 
         internal async void RunReplace()
         {
-            bw plan = new bw();
+            DiskReplacePlan plan = new DiskReplacePlan();
             if (this.pending == null)
                 return;
             plan.query = this.pending;
             // The plan is the rows shown in the preview, so replace touches only files the user
             // saw and confirmed.
-            plan.plan = this.rows;
+            plan.rows = this.rows;
             int files = 0;
             long hits = 0L;
-            foreach (DiskReplaceRow row in plan.plan)
+            foreach (DiskReplaceRow row in plan.rows)
             {
                 if (row.State == "待替换")
                 {
@@ -104,7 +104,7 @@ public partial class MainForm : Form
             string message = string.Format("仅对预览中的 {0} 个文件执行替换（{1} 处命中）。\n{2}\n是否继续？", files, hits, note);
             // The default button is Cancel, so pressing Enter does not start an irreversible
             // replace.
-            if (MessageBox.Show(this.um.dialog, message, "确认全局替换", MessageBoxButtons.OKCancel, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button2) != DialogResult.OK)
+            if (MessageBox.Show(this.window.dialog, message, "确认全局替换", MessageBoxButtons.OKCancel, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button2) != DialogResult.OK)
                 return;
             // pending is cleared before running, so the same preview cannot be applied twice; a
             // new preview is needed afterwards.
@@ -115,12 +115,12 @@ public partial class MainForm : Form
             {
                 try
                 {
-                    bx job = new bx();
-                    job.vb = plan;
-                    job.vc = this;
-                    job.vd = this.um;
-                    job.open = this.un.SnapshotDiskReplaceTabs();
-                    List<DiskReplaceRow> result = await Task.Run<List<DiskReplaceRow>>(new Func<List<DiskReplaceRow>>(job.ve));
+                    DiskReplaceCommitJob job = new DiskReplaceCommitJob();
+                    job.plan = plan;
+                    job.scope = this;
+                    job.window = this.window;
+                    job.open = this.owner.SnapshotDiskReplaceTabs();
+                    List<DiskReplaceRow> result = await Task.Run(job.Commit);
                     this.display(result);
                     int done = 0;
                     int skipped = 0;
@@ -173,7 +173,7 @@ public partial class MainForm : Form
         {
             // The engine is copied to a local before the background run so the scan does not read
             // _cfg from another thread.
-            VariableScan scan = await Task.Run<VariableScan>(() => this.ScanVariableUsage(path, engine, job.Token), job.Token);
+            VariableScan scan = await Task.Run(() => this.ScanVariableUsage(path, engine, job.Token), job.Token);
             // A newer query replaces _variableJob, so a finished scan that is no longer current is
             // dropped instead of overwriting newer results.
             if (this.IsDisposed || this._variableJob != job)
@@ -292,7 +292,7 @@ public partial class MainForm : Form
         CancellationToken token = check.Token;
         try
         {
-            List<DropRateIssue> issues = await Task.Run<List<DropRateIssue>>(() => this.ScanDropRates(server, token), token);
+            List<DropRateIssue> issues = await Task.Run(() => this.ScanDropRates(server, token), token);
             // The result is dropped if another check replaced this one or the selected server
             // changed while scanning, compared case-insensitively as a Windows path.
             if (this._dropRateCheck != check || this.Disposing || this.IsDisposed || !string.Equals(server, this._cfg.CurServerDir, StringComparison.OrdinalIgnoreCase))
@@ -335,7 +335,7 @@ public partial class MainForm : Form
         try
         {
             this.ShowVersionCheckStatus(dropRate ? "正在检查爆率…" : "正在检查脚本 Bug…");
-            VersionScriptScan scan = await Task.Run<VersionScriptScan>(() => this.ScanVersionScripts(selection, dropRate, token, progress), token);
+            VersionScriptScan scan = await Task.Run(() => this.ScanVersionScripts(selection, dropRate, token, progress), token);
             // The token is tested besides identity because a cancelled scan may return normally
             // instead of throwing.
             if (token.IsCancellationRequested || this._versionScriptCheck != check || this.Disposing || this.IsDisposed || !this.IsVersionScriptSelectionCurrent(selection))
@@ -387,7 +387,7 @@ public partial class MainForm : Form
             {
                 // ConfigureAwait(false) means the result does not resume on the UI thread, so
                 // callers must marshal before touching controls.
-                return await Task.Run<string>(() => MainForm.RequestAiScript(endpoint, apiKey, model, prompt, deadline.Token), deadline.Token).ConfigureAwait(false);
+                return await Task.Run(() => MainForm.RequestAiScript(endpoint, apiKey, model, prompt, deadline.Token), deadline.Token).ConfigureAwait(false);
             }
             catch (OperationCanceledException)
             {

@@ -218,8 +218,8 @@ namespace MirScriptEditor
             internal DiskReplaceQuery pending;
             internal Action<List<DiskReplaceRow>> display;
             internal Action<bool> setBusy;
-            internal DiskReplaceWindow um;
-            internal MainForm un;
+            internal DiskReplaceWindow window;
+            internal MainForm owner;
             internal TextBox root, find, replacement, extensions;
             internal CheckBox backup;
             internal Label summary;
@@ -231,29 +231,29 @@ namespace MirScriptEditor
             internal Form dialog;
         }
 
-        private sealed class bv
+        private sealed class DiskReplacePreviewJob
         {
-            internal DiskReplaceScope uy;
-            internal DiskReplaceWindow uz;
+            internal DiskReplaceScope scope;
+            internal DiskReplaceWindow window;
             internal DiskReplaceQuery query;
             internal HashSet<string> open;
-            internal List<DiskReplaceRow> va() { return uy.un.ScanDiskReplace(query, open); }
+            internal List<DiskReplaceRow> Scan() { return scope.owner.ScanDiskReplace(query, open); }
         }
 
-        private sealed class bw
+        private sealed class DiskReplacePlan
         {
             internal DiskReplaceQuery query;
-            internal List<DiskReplaceRow> plan;
+            internal List<DiskReplaceRow> rows;
             internal bool keepBackup;
         }
 
-        private sealed class bx
+        private sealed class DiskReplaceCommitJob
         {
-            internal bw vb;
-            internal DiskReplaceScope vc;
-            internal DiskReplaceWindow vd;
+            internal DiskReplacePlan plan;
+            internal DiskReplaceScope scope;
+            internal DiskReplaceWindow window;
             internal HashSet<string> open;
-            internal List<DiskReplaceRow> ve() { return vc.un.CommitDiskReplace(vb.query, vb.plan, open, vb.keepBackup); }
+            internal List<DiskReplaceRow> Commit() { return scope.owner.CommitDiskReplace(plan.query, plan.rows, open, plan.keepBackup); }
         }
 
         // === Script checks ===
