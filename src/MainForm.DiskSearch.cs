@@ -42,8 +42,8 @@ namespace MirScriptEditor
             // alive, the tab is still open with the same name, path and GOTO section, and the
             // selected version root is unchanged. Without these checks a stale result could be
             // opened against a different tab or version.
-            var canNavigate = new Func<bool>(() => !IsDisposed && Tag.FindTab(source) >= 0 && MainTab.TabPages.Contains(source) && source.Text.TrimEnd(' ', '*') == DocumentName(sourcePath) && _tabPath.GetValueOrDefault(source) == sourcePath &&
-                _tabEditor.ContainsKey(source) && ScriptJumpHeader(ButtonOps.GetGotoSection(source.Name, source.Text)?.Section) == header && ResolveSelectedVersionRoot(_cfg.CurServerDir) == root);
+            var canNavigate = new Func<bool>(() => !IsDisposed && TabLookup.FindTab(source) >= 0 && _centerTabs.TabPages.Contains(source) && source.Text.TrimEnd(' ', '*') == DocumentName(sourcePath) && _tabPath.GetValueOrDefault(source) == sourcePath &&
+                _tabEditor.ContainsKey(source) && ScriptJumpHeader(GotoRequests.GetGotoSection(source.Name, source.Text)?.Section) == header && ResolveSelectedVersionRoot(_cfg.CurServerDir) == root);
             try
             {
                 ShowGotoSearchStatus(header);
@@ -91,8 +91,8 @@ namespace MirScriptEditor
         private void ShowDiskSearch()
         {
             // Only one search tab exists at a time; asking again selects the existing tab.
-            if (_diskSearchTab != null && MainTab.TabPages.Contains(_diskSearchTab)) { MainTab.SelectedTab = _diskSearchTab; return; }
-            var initialFolder = _curPath ?? StringAndRtf.GetDefaultServerFolder();
+            if (_diskSearchTab != null && _centerTabs.TabPages.Contains(_diskSearchTab)) { _centerTabs.SelectedTab = _diskSearchTab; return; }
+            var initialFolder = _curPath ?? ServerFolders.GetDefaultServerFolder();
             var page = _diskSearchTab = new TabPage("搜索");
             var label = new Label { Text = "目录", AutoSize = true, Anchor = AnchorStyles.Left | AnchorStyles.Top, Top = 8, Left = 12 };
             // The default follows the actively selected folder, but the user may
@@ -167,13 +167,13 @@ namespace MirScriptEditor
                         if (!page.IsDisposed) { search.Enabled = true; search.Text = "搜索"; }
                     }
                 };
-                MainTab.TabPages.Add(page); MainTab.SelectedTab = page;
+                _centerTabs.TabPages.Add(page); _centerTabs.SelectedTab = page;
                 // The page lifetime disposes the context menu and cancels any running search when
                 // the page goes away.
-                _pageLifetimes[page] = CommandLifetime.TrackPage(page, disposer, stopSearch);
+                _pageLifetimes[page] = PageLifetime.TrackPage(page, disposer, stopSearch);
             } catch {
                 disposer(page, EventArgs.Empty);
-                if (MainTab.TabPages.Contains(page)) MainTab.TabPages.Remove(page);
+                if (_centerTabs.TabPages.Contains(page)) _centerTabs.TabPages.Remove(page);
                 if (ReferenceEquals(_diskSearchTab, page)) _diskSearchTab = null;
                 page.Dispose();
                 throw;

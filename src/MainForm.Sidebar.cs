@@ -449,13 +449,13 @@ namespace MirScriptEditor {
                     bool name = byName.Checked, content = byText.Checked;
                     paths = await Task.Run(() => SearchDiskFiles(root, term, name, content, cts.Token), cts.Token);
                     results.VirtualListSize = paths.Count;
-                    _statusLabel.Text = paths.Count == 1
+                    _lblItems.Text = paths.Count == 1
                         ? "找到 1 个文件"
                         : String.Format("找到 {0} 个文件", paths.Count);
                 } catch (DirectoryNotFoundException) {
-                    _statusLabel.Text = "目录不存在或无法访问。";
+                    _lblItems.Text = "目录不存在或无法访问。";
                 } catch (Exception) {
-                    if (!cts.IsCancellationRequested) _statusLabel.Text = "磁盘搜索失败。";
+                    if (!cts.IsCancellationRequested) _lblItems.Text = "磁盘搜索失败。";
                 } finally {
                     // Only the newest search re-enables the buttons and clears active; a
                     // superseded one just disposes its own source.
