@@ -296,7 +296,6 @@ namespace MirScriptEditor
                 target.Page.TextChanged -= target.Changed; target.Editor.TextChangedEx -= target.Changed;
             }
 
-            private static bool SamePath(string a, string b) { return string.Equals(a, b, StringComparison.OrdinalIgnoreCase); }
             private bool VersionMatches(string selection, string root)
             {
                 return SamePath(selection, _editor._cfg.CurServerDir) && SamePath(root, ResolveSelectedVersionRoot(_editor._cfg.CurServerDir));

@@ -397,7 +397,7 @@ namespace MirScriptEditor
                     string newVersion = ResolveSelectedVersionRoot(_cfg.CurServerDir) ?? "";
                     // A pending goto search is cancelled only when the version root actually
                     // changes.
-                    if (!SyncEqual(oldVersion ?? "", newVersion)) CancelGotoSearch();
+                    if (!SamePath(oldVersion ?? "", newVersion)) CancelGotoSearch();
                     _oftenVersionDirectory.Text = newVersion;
                     _variableDirectory.Text = newVersion;
                     StartDropRateCheck(false);

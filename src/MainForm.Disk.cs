@@ -387,7 +387,7 @@ namespace MirScriptEditor
             catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException) { MessageBox.Show(dialog, "无法读取文件：" + ex.Message, dialog.Text); return; }
             OpenEditor(issue.Path, false);
             string current;
-            if (_centerTabs.SelectedTab == null || !_tabPath.TryGetValue(_centerTabs.SelectedTab, out current) || !SyncEqual(current, issue.Path)) return;
+            if (_centerTabs.SelectedTab == null || !_tabPath.TryGetValue(_centerTabs.SelectedTab, out current) || !SamePath(current, issue.Path)) return;
             SelectLogicalLine(CurTextBox, CurTextBox.Text, issue.Line);
         }
 
@@ -460,7 +460,7 @@ namespace MirScriptEditor
             OpenEditor(match.Path, false);
             TabPage page = _centerTabs.SelectedTab;
             string path;
-            if (page == null || !_tabPath.TryGetValue(page, out path) || !SyncEqual(path, match.Path)) return;
+            if (page == null || !_tabPath.TryGetValue(page, out path) || !SamePath(path, match.Path)) return;
             foreach (Tuple<int, int> hit in FindScriptHeaders(_tabEditor[page].TextBox.Text, header, CancellationToken.None))
             { FocusScriptJump(page, hit.Item1, header.Length); return; }
             MessageBox.Show(this, match.RelativePath + " 中已没有 " + header + "。", "GOTO 跳转");
@@ -517,7 +517,7 @@ namespace MirScriptEditor
             OpenEditor(file, true);
             TabPage target = _centerTabs.SelectedTab;
             string opened;
-            if (section == null || target == null || !_tabPath.TryGetValue(target, out opened) || !SyncEqual(opened, Path.GetFullPath(file))) return;
+            if (section == null || target == null || !_tabPath.TryGetValue(target, out opened) || !SamePath(opened, Path.GetFullPath(file))) return;
             string header = ScriptJumpHeader(section);
             foreach (Tuple<int, int> hit in FindScriptHeaders(_tabEditor[target].TextBox.Text, header, CancellationToken.None))
             { FocusScriptJump(target, hit.Item1, header.Length); return; }

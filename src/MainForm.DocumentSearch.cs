@@ -434,7 +434,7 @@ namespace MirScriptEditor
                     // The check happens after the handle is taken, so the directory that is
                     // checked is the one that stays held. A link or a non-plain directory aborts
                     // the pin. Handles already added are released only by Dispose.
-                    if (!SyncDirectory(current)) throw new IOException("不是普通目录或为目录链接：" + current);
+                    if (!IsPlainDirectory(current)) throw new IOException("不是普通目录或为目录链接：" + current);
                 }
             }
 

@@ -21,7 +21,7 @@ namespace MirScriptEditor
       catch (DirectoryNotFoundException) { return null; }
     }
 
-    static bool SyncDirectory(string path)
+    static bool IsPlainDirectory(string path)
     {
       FileAttributes? a = SyncAttributes(path);
       // Reparse points are rejected so junctions and symbolic links never count as directories. A
@@ -31,10 +31,10 @@ namespace MirScriptEditor
     }
 
     // Server root: the path, Mir200 and Mir200\Envir are all ordinary directories, not links.
-    static bool SyncRoot(string path)
+    static bool IsServerRoot(string path)
     {
-      string envir = Path.Combine(path, "Mir200"); return SyncDirectory(path) && SyncDirectory(envir)
-          && SyncDirectory(Path.Combine(envir, "Envir"));
+      string mir200 = Path.Combine(path, "Mir200"); return IsPlainDirectory(path) && IsPlainDirectory(mir200)
+          && IsPlainDirectory(Path.Combine(mir200, "Envir"));
     }
 
     static string SyncPrefix(string dir) { return dir.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar; }
@@ -69,18 +69,18 @@ namespace MirScriptEditor
         throw new IOException("目标路径超出服务端目录");
       // The walk stops at the root. Parents that do not exist yet pass this check; existing ones
       // must be plain directories.
-      for (DirectoryInfo d = new DirectoryInfo(Path.GetDirectoryName(target)); d != null && !SyncEqual(d.FullName, root); d = d.Parent)
-        if (SyncAttributes(d.FullName).HasValue && !SyncDirectory(d.FullName))
+      for (DirectoryInfo d = new DirectoryInfo(Path.GetDirectoryName(target)); d != null && !SamePath(d.FullName, root); d = d.Parent)
+        if (SyncAttributes(d.FullName).HasValue && !IsPlainDirectory(d.FullName))
           throw new IOException("路径包含链接或非目录：" + d.FullName);
     }
 
-    static bool SyncVersion(string root)
+    static bool IsServerVersion(string root)
     {
-      if (!SyncRoot(root)) return false;
-      string app = Path.Combine(root, "Mir200");
+      if (!IsServerRoot(root)) return false;
+      string mir200 = Path.Combine(root, "Mir200");
       foreach (string name in new string[] { "!Setup.txt", "M2Server.exe" })
       {
-        FileAttributes? a = SyncAttributes(Path.Combine(app, name));
+        FileAttributes? a = SyncAttributes(Path.Combine(mir200, name));
         if (!a.HasValue || (a.Value & (FileAttributes.Directory | FileAttributes.ReparsePoint)) != 0) return false;
       }
       return true;
@@ -100,7 +100,7 @@ namespace MirScriptEditor
             int split = line.IndexOf('=');
             // The first ServerName line with a non-empty value wins; empty values keep the search
             // going.
-            if (split > 0 && SyncEqual(line.Substring(0, split).Trim(), "ServerName"))
+            if (split > 0 && SamePath(line.Substring(0, split).Trim(), "ServerName"))
             {
               string value = line.Substring(split + 1).Trim();
               if (value.Length != 0) return value;
@@ -114,7 +114,7 @@ namespace MirScriptEditor
       DirectoryInfo dir = new DirectoryInfo(root);
       // When the setup file gives no name, the folder name is used. A folder literally named
       // MirServer defers to its parent, so D:\Zone1\MirServer gives Zone1.
-      return !SyncEqual(dir.Name, "MirServer") || dir.Parent == null ? dir.Name : dir.Parent.Name;
+      return !SamePath(dir.Name, "MirServer") || dir.Parent == null ? dir.Name : dir.Parent.Name;
     }
 
     // Depth-first walk of the drive; every server root found yields one row
@@ -133,9 +133,9 @@ namespace MirScriptEditor
         try
         {
           // The source's own server is never listed, and links are never followed.
-          if (SyncEqual(directory, sourceRoot) || SyncExcludedDirectories.Contains(Path.GetFileName(directory))
-              || !SyncDirectory(directory)) continue;
-          if (SyncVersion(directory))
+          if (SamePath(directory, sourceRoot) || SyncExcludedDirectories.Contains(Path.GetFileName(directory))
+              || !IsPlainDirectory(directory)) continue;
+          if (IsServerVersion(directory))
           {
             SyncRow row = new SyncRow { Root = directory, Zone = SyncZoneName(directory), Path = Path.GetFullPath(Path.Combine(directory, relative)) };
             try { SyncCheckParents(directory, row.Path); Encoding unused; SyncInspect(row, text, out unused); }
@@ -147,7 +147,7 @@ namespace MirScriptEditor
           {
             if (worker.CancellationPending) break;
             // Directories named Mir200 are never entered anywhere on the drive.
-            if (!SyncEqual(Path.GetFileName(child), "Mir200")) pending.Push(child);
+            if (!SamePath(Path.GetFileName(child), "Mir200")) pending.Push(child);
           }
         }
         catch (UnauthorizedAccessException) { }
@@ -161,7 +161,7 @@ namespace MirScriptEditor
     // publish with rename atomicity (no pre-delete), with an optional distinct backup.
     void SyncApply(SyncRow row, string source, string text, Encoding sourceEncoding, bool backup)
     {
-      if (SyncEqual(source, row.Path)) throw new IOException("不能同步到源文件");
+      if (SamePath(source, row.Path)) throw new IOException("不能同步到源文件");
       using (SyncLocks locks = new SyncLocks())
       {
         locks.Pin(Path.Combine(row.Root, "Mir200", "Envir"), false);
@@ -223,7 +223,7 @@ namespace MirScriptEditor
             throw new IOException("源文件不是普通文件");
           string root = null;
           for (DirectoryInfo d = new DirectoryInfo(Path.GetDirectoryName(source)); d != null; d = d.Parent)
-            if (SyncRoot(d.FullName)) { root = d.FullName; break; }
+            if (IsServerRoot(d.FullName)) { root = d.FullName; break; }
           if (root == null) throw new IOException("源文件不在含 Mir200\\Envir 的服务端内");
           if (_tabDirty[page] && MessageBox.Show(this, "有未保存的编辑。先保存源文件并继续同步？", "同步文档",
                 MessageBoxButtons.OKCancel, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) != DialogResult.OK)
@@ -255,7 +255,7 @@ namespace MirScriptEditor
         ComboBox drives = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 90 };
         // Current source drive first, then the other drives.
         string sourceDrive = Path.GetPathRoot(source); drives.Items.Add(sourceDrive);
-        foreach (DriveInfo d in DriveInfo.GetDrives()) if (!SyncEqual(d.Name, sourceDrive)) drives.Items.Add(d.Name);
+        foreach (DriveInfo d in DriveInfo.GetDrives()) if (!SamePath(d.Name, sourceDrive)) drives.Items.Add(d.Name);
         drives.SelectedIndex = 0;
         Button refresh = new Button { Text = "重新扫描" };
         top.Controls.AddRange(new Control[] { new Label { Text = "扫描盘符：", AutoSize = true,

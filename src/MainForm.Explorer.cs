@@ -44,10 +44,10 @@ namespace MirScriptEditor
                 DirectoryWatch watch = new DirectoryWatch { Branch = entry.Value };
                 try
                 {
-                    // A watcher is created only when SyncDirectory accepts the path. On any listed
+                    // A watcher is created only when IsPlainDirectory accepts the path. On any listed
                     // failure the half-built watcher is disposed and the path stays unwatched
                     // until a later sync.
-                    if (!SyncDirectory(entry.Key)) continue;
+                    if (!IsPlainDirectory(entry.Key)) continue;
                     watch.Watcher = new FileSystemWatcher(entry.Key)
                     {
                         IncludeSubdirectories = false,
@@ -115,7 +115,7 @@ namespace MirScriptEditor
                 // collapsed or detached nodes are rebuilt when they are next expanded.
                 if (watch.Branch != null && watch.Branch.TreeView == _navTree && watch.Branch.IsExpanded)
                     RefreshDirectoryBranch(watch.Branch);
-                if (SyncEqual(path, _curPath)) currentListChanged = true;
+                if (SamePath(path, _curPath)) currentListChanged = true;
                 if (changed == 2 || !Directory.Exists(path)) RemoveDirectoryWatch(path);
             }
             if (currentListChanged) RefreshList();
@@ -200,8 +200,8 @@ namespace MirScriptEditor
                 {
                     string tag = it.Tag as string;
                     if (sels.Contains(tag)) it.Selected = true;
-                    if (SyncEqual(tag, focusTag)) it.Focused = true;
-                    if (SyncEqual(tag, topTag)) topItem = it;
+                    if (SamePath(tag, focusTag)) it.Focused = true;
+                    if (SamePath(tag, topTag)) topItem = it;
                 }
                 if (topItem != null) _fileList.TopItem = topItem;
             }
@@ -430,7 +430,7 @@ namespace MirScriptEditor
                     {
                         // A file open in any tab other than the one passed in is never modifiable.
                         // The passed-in tab is excluded so it can rename or delete its own file.
-                        if (SyncEqual(entry.Value, path)) return false;
+                        if (SamePath(entry.Value, path)) return false;
                         tabs.Add(entry.Value);
                     }
                 using (SafeFileHandle replaced = OpenDiskReplaceFile(path, 7))
@@ -452,11 +452,11 @@ namespace MirScriptEditor
             TreeNode parent = FindTreeNode(_navTree.Nodes, directory);
             if (parent != null)
             {
-                TreeNode selected = _navTree.SelectedNode; bool selectedFile = selected != null && SyncEqual(selected.Tag as string, path);
+                TreeNode selected = _navTree.SelectedNode; bool selectedFile = selected != null && SamePath(selected.Tag as string, path);
                 RefreshDirectoryBranch(parent);
                 if (selectedFile) _navTree.SelectedNode = renamed == null ? parent : FindTreeNode(parent.Nodes, renamed) ?? parent;
             }
-            if (SyncEqual(_curPath, directory)) RefreshList();
+            if (SamePath(_curPath, directory)) RefreshList();
         }
 
         private static bool IsResourceFileName(string name)

@@ -124,14 +124,14 @@ namespace MirScriptEditor {
             _chooseResourceDisk.Hide(); _navTree.Show();
             // On the version tab a change of drive rescans at once; elsewhere a stale list for
             // another drive is dropped and rescanned only when the tab is shown.
-            if (_rootTabs.SelectedIndex == 1 && !SyncEqual(root, _versionDisk)) LoadVersionDisk(false);
-            else if (_versionDisk != null && !SyncEqual(root, _versionDisk)) {
+            if (_rootTabs.SelectedIndex == 1 && !SamePath(root, _versionDisk)) LoadVersionDisk(false);
+            else if (_versionDisk != null && !SamePath(root, _versionDisk)) {
                 CancelVersionDiscovery();
                 _versionDisk = null; _versionList.Items.Clear();
             }
             // The tree is rebuilt only when its root node differs from the new drive root, keeping
             // expanded nodes on navigation within one drive.
-            if (_navTree.Nodes.Count != 0 && SyncEqual(_navTree.Nodes[0].Tag as string, root)) return;
+            if (_navTree.Nodes.Count != 0 && SamePath(_navTree.Nodes[0].Tag as string, root)) return;
             _navTree.ImageList = _fileList.SmallImageList;
             _navTree.ImageIndex = _navTree.SelectedImageIndex = IconIndex(Path.Combine(root, "Folder"), true);
             _navTree.Nodes.Clear();
@@ -173,8 +173,8 @@ namespace MirScriptEditor {
             string rootDrive = Path.GetPathRoot(Path.GetFullPath(_curPath));
             // A version on a different drive from the current resource root means the list is
             // stale, so rescan instead of selecting it.
-            if (!SyncEqual(Path.GetPathRoot(root), rootDrive)) { LoadVersionDisk(true); return; }
-            bool changed = !SyncEqual(root, ResolveSelectedVersionRoot(_cfg.CurServerDir));
+            if (!SamePath(Path.GetPathRoot(root), rootDrive)) { LoadVersionDisk(true); return; }
+            bool changed = !SamePath(root, ResolveSelectedVersionRoot(_cfg.CurServerDir));
             // Background checks and searches tied to the previous version are cancelled only when
             // the version really changes.
             if (changed) { CancelVersionScriptCheck(); CancelGotoSearch(); }
@@ -198,7 +198,7 @@ namespace MirScriptEditor {
         void MarkCurrentVersion() {
             string current = ResolveSelectedVersionRoot(_cfg.CurServerDir);
             foreach (ListViewItem item in _versionList.Items) {
-                bool sel = SyncEqual(current, item.Tag as string);
+                bool sel = SamePath(current, item.Tag as string);
                 item.Text = (sel ? "✓ " : "") + item.Name;
                 // In high-contrast mode system colours are kept and only the check mark marks the
                 // current version.
@@ -210,16 +210,16 @@ namespace MirScriptEditor {
 
         static bool IsVersionRoot(string path) {
             try {
-                if (SyncRoot(path)) return true;
+                if (IsServerRoot(path)) return true;
                 // A folder literally named Mir200 is never a root itself;
                 // ResolveSelectedVersionRoot walks up from it instead.
-                if (SyncEqual(Path.GetFileName(path), "Mir200") || !SyncDirectory(path)) return false;
+                if (SamePath(Path.GetFileName(path), "Mir200") || !IsPlainDirectory(path)) return false;
                 string envir = Path.Combine(path, "Envir");
-                if (!SyncDirectory(envir)) return false;
+                if (!IsPlainDirectory(envir)) return false;
                 // Any known script folder under Envir is enough; otherwise Envir\MapQuest.txt must
                 // exist as a plain file, not a directory or reparse point.
                 foreach (string directory in VersionScriptDirectories)
-                    if (SyncDirectory(Path.Combine(envir, directory))) return true;
+                    if (IsPlainDirectory(Path.Combine(envir, directory))) return true;
                 var quest = SyncAttributes(Path.Combine(envir, "MapQuest.txt"));
                 return quest != null && (quest.Value & (FileAttributes.Directory | FileAttributes.ReparsePoint)) == 0;
             } catch (IOException) { return false; } catch (UnauthorizedAccessException) { return false; }
@@ -242,8 +242,8 @@ namespace MirScriptEditor {
                 if (IsVersionRoot(d.FullName)) return d.FullName;
                 // A path pointing inside the version is climbed back: "X\Mir200\Envir" goes to
                 // "X\Mir200" and then to "X".
-                if (SyncEqual(d.Name, "Envir")) d = d.Parent;
-                if (d != null && SyncEqual(d.Name, "Mir200")) d = d.Parent;
+                if (SamePath(d.Name, "Envir")) d = d.Parent;
+                if (d != null && SamePath(d.Name, "Mir200")) d = d.Parent;
                 return d != null && IsVersionRoot(d.FullName) ? d.FullName : null;
             } catch (IOException) { return null; }
               catch (UnauthorizedAccessException) { return null; }
@@ -259,9 +259,9 @@ namespace MirScriptEditor {
                 token.ThrowIfCancellationRequested();
                 string path = pending.Pop();
                 try {
-                    // SyncDirectory is false for anything that is not a plain directory, so such
+                    // IsPlainDirectory is false for anything that is not a plain directory, so such
                     // entries are counted as skipped and never descended into.
-                    if (!SyncDirectory(path)) { result.Skipped++; continue; }
+                    if (!IsPlainDirectory(path)) { result.Skipped++; continue; }
                     bool maybeVersion = false;
                     try {
                         foreach (string child in Directory.EnumerateDirectories(path)) {
@@ -271,7 +271,7 @@ namespace MirScriptEditor {
                             // Envir, or when its children could not be listed; this keeps
                             // IsVersionRoot off most of the disk.
                             if (!maybeVersion) { string n = Path.GetFileName(child);
-                                maybeVersion = SyncEqual(n, "Mir200") || SyncEqual(n, "Envir"); }
+                                maybeVersion = SamePath(n, "Mir200") || SamePath(n, "Envir"); }
                         }
                     }
                     catch (IOException) { result.Skipped++; maybeVersion = true; }
@@ -286,8 +286,8 @@ namespace MirScriptEditor {
                         // A folder named MirServer takes its parent's name, since many installs
                         // share that folder name; a readable Mir200\!Setup.txt overrides it with
                         // the zone name.
-                        string name = SyncEqual(dir.Name, "MirServer") && dir.Parent != null ? dir.Parent.Name : dir.Name;
-                        try { var setup = SyncDirectory(mir200) ? SyncAttributes(Path.Combine(mir200, "!Setup.txt")) : null;
+                        string name = SamePath(dir.Name, "MirServer") && dir.Parent != null ? dir.Parent.Name : dir.Name;
+                        try { var setup = IsPlainDirectory(mir200) ? SyncAttributes(Path.Combine(mir200, "!Setup.txt")) : null;
                             if (setup != null && (setup.Value & (FileAttributes.Directory | FileAttributes.ReparsePoint)) == 0)
                                 name = SyncZoneName(path);
                         } catch (IOException) { } catch (UnauthorizedAccessException) { } catch (System.Security.SecurityException) { }
@@ -318,12 +318,12 @@ namespace MirScriptEditor {
             string disk = Path.GetPathRoot(Path.GetFullPath(_curPath)), old = _versionDisk;
             // Without force a scan of the same drive is skipped, so revisiting the version tab
             // reuses the list.
-            if (!force && SyncEqual(disk, _versionDisk)) return;
+            if (!force && SamePath(disk, _versionDisk)) return;
             CancelVersionDiscovery(); CancelVersionScriptCheck();
             _versionDisk = disk; _versionList.Items.Clear();
             // A search started against another drive is cancelled only when the drive really
             // changes.
-            if (!SyncEqual(disk, old)) CancelGotoSearch();
+            if (!SamePath(disk, old)) CancelGotoSearch();
             _versionStatus.Text = String.Format("正在搜索 {0} 中的版本…", disk);
             var cts = new CancellationTokenSource(); _versionDiscovery = cts;
             try {
@@ -333,7 +333,7 @@ namespace MirScriptEditor {
                 // The await resumes on the UI thread; results are dropped if a newer scan replaced
                 // this token, the version disk was cleared, or the resource root has since moved
                 // to another drive.
-                if (!ReferenceEquals(cts, _versionDiscovery) || _versionDisk == null || !SyncEqual(disk, Path.GetPathRoot(Path.GetFullPath(_curPath)))) return;
+                if (!ReferenceEquals(cts, _versionDiscovery) || _versionDisk == null || !SamePath(disk, Path.GetPathRoot(Path.GetFullPath(_curPath)))) return;
                 _versionList.BeginUpdate();
                 foreach (var v in r.Versions) {
                     var item = new ListViewItem(v.Value); item.Name = v.Value; item.Tag = v.Key;

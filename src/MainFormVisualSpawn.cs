@@ -270,7 +270,7 @@ namespace MirScriptEditor
                     // The save delegate runs later, from inside the dialog. It re-checks that the
                     // selected server version is unchanged since opening, because path and envir
                     // were bound to the old version.
-                    if (!SyncEqual(version, ResolveSelectedVersionRoot(_cfg.CurServerDir)))
+                    if (!SamePath(version, ResolveSelectedVersionRoot(_cfg.CurServerDir)))
                         throw new IOException("当前版本已切换，未保存。");
                     var openTabs = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                     foreach (string value in _tabPath.Values)
@@ -445,14 +445,14 @@ namespace MirScriptEditor
         {
             string root = version.TrimEnd('\\', '/');
             string full = Path.GetFullPath(path).TrimEnd('\\', '/');
-            if (SyncEqual(full, root))
+            if (SamePath(full, root))
                 return ".";
             // Paths outside the version root, or through a link, yield null. Checking root plus
             // a separator avoids matching a sibling such as "Server2" against root "Server".
             if (!full.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) || !IsVariablePathUnlinked(full))
                 return null;
             string envir = VariableEnvir(version).TrimEnd('\\', '/');
-            if (SyncEqual(full, envir))
+            if (SamePath(full, envir))
                 return OftenEnvirPath;
             // Paths under Envir are stored relative to OftenEnvirPath, so they still resolve if
             // Envir is located differently for another version. For example, "<envir>\\Npc\\a.txt"
@@ -596,7 +596,7 @@ namespace MirScriptEditor
                 return path;
             if (path == ".")
                 return version;
-            if (SyncEqual(path, OftenEnvirPath))
+            if (SamePath(path, OftenEnvirPath))
                 return VariableEnvir(version);
             if (path.StartsWith(OftenEnvirPath + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 return Path.Combine(VariableEnvir(version), path.Substring(OftenEnvirPath.Length + 1));
