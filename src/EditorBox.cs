@@ -8,7 +8,6 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
-using Native = System.Runtime.InteropServices;
 
 namespace MirScriptEditor
 {
@@ -24,7 +23,7 @@ namespace MirScriptEditor
 
         private sealed class HistoryBox : RichTextBox
         {
-            private const int ImeResult = 0x0800;
+            private const int GCS_RESULTSTR = 0x0800;
             private readonly EditorBox owner;
             internal int depth;
             internal int start;
@@ -44,9 +43,9 @@ namespace MirScriptEditor
                 IntPtr context, int index, byte[] buffer, int bytes);
 
             [DllImport("user32.dll", EntryPoint = "GetUpdateRect")]
-            private static extern bool GetUpdateRect(IntPtr hwnd, out NativePaintRect rect, bool erase);
+            private static extern bool GetUpdateRect(IntPtr hwnd, out RECT rect, bool erase);
 
-            private struct NativePaintRect
+            private struct RECT
             {
                 internal int Left;
                 internal int Top;
@@ -75,12 +74,12 @@ namespace MirScriptEditor
                 if (context == IntPtr.Zero) return null;
                 try
                 {
-                    int bytes = ImmGetCompositionStringW(context, ImeResult, null, 0);
+                    int bytes = ImmGetCompositionStringW(context, GCS_RESULTSTR, null, 0);
                     // A UTF-16 result always has an even byte count, and anything else is
                     // rejected. A first call with a null buffer returns the size needed.
                     if (bytes <= 0 || (bytes & 1) != 0) return null;
                     var data = new byte[bytes];
-                    return ImmGetCompositionStringW(context, ImeResult, data, bytes) == bytes
+                    return ImmGetCompositionStringW(context, GCS_RESULTSTR, data, bytes) == bytes
                         ? Encoding.Unicode.GetString(data) : null;
                 }
                 finally { ImmReleaseContext(Handle, context); }
@@ -315,9 +314,9 @@ namespace MirScriptEditor
                     return;
                 }
 
-                // 0x010F with GCS_RESULTSTR (0x0800) means the composition has produced final
+                // 0x010F with GCS_RESULTSTR means the composition has produced final
                 // text.
-                if (m.Msg == 0x010F && (m.LParam.ToInt64() & 0x0800) != 0
+                if (m.Msg == 0x010F && (m.LParam.ToInt64() & GCS_RESULTSTR) != 0
                     && ConvertImeResult(ref m)) return;
 
                 // Typed characters pass through the configured input conversion.
@@ -387,7 +386,7 @@ namespace MirScriptEditor
                             start = owner._lastStart;
                             length = owner._lastLength;
                             typed = m.Msg == 0x0102 ? (int)m.WParam
-                                : m.Msg == 0x0100 && (int)m.WParam == 46 ? -1 : 0;
+                                : m.Msg == 0x0100 && (int)m.WParam == (int)Keys.Delete ? -1 : 0;
                         }
                         try { base.WndProc(ref m); } finally { EndEdit(); }
                         return;
@@ -436,7 +435,7 @@ namespace MirScriptEditor
                 if (m.Msg == 0x000F /*WM_PAINT*/ && m.WParam == IntPtr.Zero
                     && owner.HasColumnSelection && owner._columnImeText == null)
                 {
-                    NativePaintRect update;
+                    RECT update;
                     bool refresh = GetUpdateRect(Handle, out update, false);
                     base.WndProc(ref m);
                     if (refresh && update.Right > update.Left && update.Bottom > update.Top)
@@ -623,7 +622,7 @@ namespace MirScriptEditor
         /// </summary>
         private IEnumerable<CommandInfo> NameMatches(string query)
         {
-            if (_indexLibrary != (object)CommandLibrary.Categories)
+            if (_indexLibrary != CommandLibrary.Categories)
             {
                 _index.Clear();
                 foreach (CommandCategory category in CommandLibrary.Categories)
@@ -710,7 +709,7 @@ namespace MirScriptEditor
             string query = _shadow.ToString(start, caret - start);
             // The list is rebuilt only when the query, library, engine or usage counts have
             // changed.
-            if (_hintQuery != query || _hintLibrary != (object)CommandLibrary.Categories
+            if (_hintQuery != query || _hintLibrary != CommandLibrary.Categories
                 || _hintEngine != _cfg.Engine || _hintUsageVersion != _cfg.CompletionUsageVersion)
             {
                 var items = new List<HintItem>();
@@ -836,7 +835,7 @@ namespace MirScriptEditor
             if (!_hints.Visible) return false;
             // A stale list is dropped and the key is not consumed, for example after the caret
             // moved or the library changed.
-            if (_hintLibrary != (object)CommandLibrary.Categories || _rtb.ReadOnly || _rtb.SelectionLength != 0
+            if (_hintLibrary != CommandLibrary.Categories || _rtb.ReadOnly || _rtb.SelectionLength != 0
                 || _rtb.SelectionStart != _hintCaret || _hintTimer.Enabled)
             { HideHints(); return false; }
             switch (key)
@@ -1207,10 +1206,10 @@ namespace MirScriptEditor
                         (int)Math.Round(_rtb.Font.Height * _rtb.ZoomFactor));
                     var cell = new Rectangle(begin.X, begin.Y, width, lineHeight);
                     if (!cell.Contains(p)) continue;
-                    int line = index, end2 = index;
-                    while (line > 0 && _shadow[line - 1] != '\n' && _shadow[line - 1] != '\r') line--;
-                    while (end2 < _shadow.Length && _shadow[end2] != '\n' && _shadow[end2] != '\r') end2++;
-                    return TimeParameterHelp(_shadow.ToString(line, end2 - line), index - line);
+                    int lineStart = index, lineEnd = index;
+                    while (lineStart > 0 && _shadow[lineStart - 1] != '\n' && _shadow[lineStart - 1] != '\r') lineStart--;
+                    while (lineEnd < _shadow.Length && _shadow[lineEnd] != '\n' && _shadow[lineEnd] != '\r') lineEnd++;
+                    return TimeParameterHelp(_shadow.ToString(lineStart, lineEnd - lineStart), index - lineStart);
                 }
             }
             return null;
@@ -1681,7 +1680,7 @@ namespace MirScriptEditor
                 if (!Visible && !IsDisposed)
                 {
                     HideHelp();
-                    _help.Hide((IWin32Window)_parameterHeader);
+                    _help.Hide(_parameterHeader);
                     if (_robotTimingMenu != null) _robotTimingMenu.Close();
                 }
             };
@@ -2058,40 +2057,40 @@ namespace MirScriptEditor
             string text = _rtb.Text;
             bool kept = HasColumnSelection;
             int oldAt = _rtb.SelectionStart, oldLength = _rtb.SelectionLength;
-            int lineEnd = kept ? _rows[0].Start : (oldAt == 0 ? 0 : text.LastIndexOf('\n', oldAt - 1) + 1);
-            int gap = (kept ? _rows[0].Left : oldAt) - lineEnd;
+            int lineStart = kept ? _rows[0].Start : (oldAt == 0 ? 0 : text.LastIndexOf('\n', oldAt - 1) + 1);
+            int gap = (kept ? _rows[0].Left : oldAt) - lineStart;
             // When the rectangle sits at a line end, align to the first row
             // that still has text after the rectangle.
-            if (kept && (lineEnd + gap == text.Length || text[lineEnd + gap] == '\n'))
+            if (kept && (lineStart + gap == text.Length || text[lineStart + gap] == '\n'))
                 foreach (ColumnRow row in _rows)
                 {
                     int rowGap = row.Left - row.Start;
                     if (row.Left < text.Length && text[row.Left] != '\n') { gap = rowGap; break; }
                     gap = Math.Max(gap, rowGap);
                 }
-            var result = new StringBuilder(text.Length); result.Append(text, 0, lineEnd);
+            var result = new StringBuilder(text.Length); result.Append(text, 0, lineStart);
             var next = kept ? new List<ColumnRow>() : null;
             // Lines past the end of the text are added as new lines, because each extra part adds
             // '\n'.
-            int readAt = lineEnd, caret = oldAt;
+            int readAt = lineStart, caret = oldAt;
             for (int i = 0; i < parts.Length; ++i)
             {
                 if (i != 0) result.Append('\n');
                 int at = result.Length;
-                readAt = text.IndexOf('\n', lineEnd); if (readAt < 0) readAt = text.Length;
-                int column = lineEnd + Math.Min(gap, readAt - lineEnd), oldEnd = column;
+                readAt = text.IndexOf('\n', lineStart); if (readAt < 0) readAt = text.Length;
+                int column = lineStart + Math.Min(gap, readAt - lineStart), oldEnd = column;
                 if (i < _rows.Count) { column = _rows[i].Left; oldEnd = _rows[i].Right; }
-                result.Append(text, lineEnd, column - lineEnd);
+                result.Append(text, lineStart, column - lineStart);
                 if (parts[i].Length != 0)
                 {
                     // Pad shorter rows so every pasted line starts at the same column.
-                    if (column == readAt && column - lineEnd < gap) result.Append(' ', gap - (column - lineEnd));
+                    if (column == readAt && column - lineStart < gap) result.Append(' ', gap - (column - lineStart));
                     result.Append(parts[i]);
                 }
                 if (i == 0) caret = result.Length;
                 if (kept) next.Add(new ColumnRow(at, result.Length, result.Length));
                 result.Append(text, oldEnd, readAt - oldEnd);
-                lineEnd = readAt < text.Length ? readAt + 1 : readAt;
+                lineStart = readAt < text.Length ? readAt + 1 : readAt;
             }
             result.Append(text, readAt, text.Length - readAt);
             if (kept) { _rows.Clear(); _rows.AddRange(next); }
@@ -2426,11 +2425,11 @@ namespace MirScriptEditor
         private bool _replaying;
         private bool _initialized;
         private int _lastStart, _lastLength;
-        [Native.DllImport("user32.dll", EntryPoint = "SendMessage")]
+        [DllImport("user32.dll", EntryPoint = "SendMessage")]
         private static extern int SendMessage(IntPtr hWnd, int msg, int wParam, int lParam);
-        [Native.DllImport("user32.dll", EntryPoint = "SendMessage")]
+        [DllImport("user32.dll", EntryPoint = "SendMessage")]
         private static extern IntPtr SendMessage(IntPtr hWnd, int msg, IntPtr wParam, ref Point lParam);
-        [Native.DllImport("user32.dll", EntryPoint = "SendMessageW")]
+        [DllImport("user32.dll", EntryPoint = "SendMessageW")]
         private static extern IntPtr PositionMessage(IntPtr hwnd, int msg, ref Point point, IntPtr index);
 
         public void HighlightSyntax()
@@ -2461,34 +2460,34 @@ namespace MirScriptEditor
             int caret = _rtb.SelectionStart, selection = _rtb.SelectionLength;
 
             // Large documents are highlighted around the viewport only.
-            int first = 0, length = text.Length;
+            int first = 0, end = text.Length;
             _partialHighlight = false;
             if (text.Length > 1024)
             {
                 int firstLine, lastLine; GetVisibleHighlightRange(out firstLine, out lastLine);
                 // Example: 30 visible lines give a margin of 15 lines on each side, kept between 4
                 // and 40.
-                int work = Math.Min(40, Math.Max(4, (lastLine - firstLine + 1) / 2));
-                _highlightFrom = Math.Max(0, firstLine - work);
-                _highlightTo = lastLine + work;
+                int margin = Math.Min(40, Math.Max(4, (lastLine - firstLine + 1) / 2));
+                _highlightFrom = Math.Max(0, firstLine - margin);
+                _highlightTo = lastLine + margin;
                 first = Math.Max(0, _rtb.GetFirstCharIndexFromLine(_highlightFrom));
                 int beyond = _rtb.GetFirstCharIndexFromLine(_highlightTo + 1);
-                length = beyond < 0 ? text.Length : beyond;
+                end = beyond < 0 ? text.Length : beyond;
                 // With word wrap, display lines do not match logical lines, so the range is
                 // widened to whole logical lines so that the regex anchors still match.
                 if (_rtb.WordWrap && first > 0) first = text.LastIndexOf('\n', first - 1) + 1;
-                if (_rtb.WordWrap && length > 0 && length < text.Length && text[length - 1] != '\n')
-                { int b = text.IndexOf('\n', length); length = b < 0 ? text.Length : b + 1; }
-                _partialHighlight = first > 0 || length < text.Length;
+                if (_rtb.WordWrap && end > 0 && end < text.Length && text[end - 1] != '\n')
+                { int b = text.IndexOf('\n', end); end = b < 0 ? text.Length : b + 1; }
+                _partialHighlight = first > 0 || end < text.Length;
             }
-            int requestedFirst = first, requestedLength = length;
+            int requestedFirst = first, requestedEnd = end;
             // Skip the part the previous pass already coloured.
-            if (viewportOnly && first < _coloredTo && length > _coloredFrom)
+            if (viewportOnly && first < _coloredTo && end > _coloredFrom)
             {
                 // Trims the part that overlaps the last coloured range. If the new range lies
                 // inside it completely, nothing is done.
-                if (first >= _coloredFrom) first = _coloredTo; else if (length <= _coloredTo) length = _coloredFrom;
-                if (first >= length) return;
+                if (first >= _coloredFrom) first = _coloredTo; else if (end <= _coloredTo) end = _coloredFrom;
+                if (first >= end) return;
             }
 
             bool light = ColorScheme.Active(_cfg).EditorBackColor.GetBrightness() > 0.5f;
@@ -2499,12 +2498,12 @@ namespace MirScriptEditor
             SendMessage(_rtb.Handle, WM_SETREDRAW, 0, 0); // no per-keystroke RichTextBox flicker
             try
             {
-            _rtb.Select(first, length - first);
+            _rtb.Select(first, end - first);
             _rtb.SelectionColor = ColorScheme.Active(_cfg).EditorForeColor;
             // The block header before the range decides how commands at its top are coloured.
             Match h = first == 0 ? Match.Empty : PreviousHeader.Match(text, first);
             string block = h.Groups["header"].Value.ToUpperInvariant();
-            for (Match m = TokenRe.Match(text, first, length - first); m.Success; m = m.NextMatch())
+            for (Match m = TokenRe.Match(text, first, end - first); m.Success; m = m.NextMatch())
             {
                 Color? color = null;
                 if (m.Groups["comment"].Success) color = ColorScheme.Active(_cfg).CommentColor;
@@ -2537,8 +2536,8 @@ namespace MirScriptEditor
 
                 if (color != null) { _rtb.Select(m.Index, m.Length); _rtb.SelectionColor = color.Value; }
             }
-            PaintNpcColors(text, first, length);
-            _coloredFrom = requestedFirst; _coloredTo = requestedLength;
+            PaintNpcColors(text, first, end);
+            _coloredFrom = requestedFirst; _coloredTo = requestedEnd;
             }
             finally
             {
