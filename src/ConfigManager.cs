@@ -34,7 +34,7 @@ namespace MirScriptEditor
         public bool ShowOutline = true;
         public bool ShowIndentLine = true;
         public int FuncPanelWidth = 387;
-        public int SaveEncoding = 2;
+        public int SaveEncoding = EncodingOriginal;
         public string FontName = "新宋体";
         public int FontSize = 12;
         public int OutlineFontSize = 10;

@@ -113,7 +113,7 @@ namespace MirScriptEditor
                 var target = SelectedTarget;
                 // Both add buttons share the five-target limit and are locked while a send is
                 // being prepared or is in flight.
-                _addCurrent.Enabled = _addFile.Enabled = !Busy && _targets.Count < 5;
+                _addCurrent.Enabled = _addFile.Enabled = !Busy && _targets.Count < MaxTargets;
                 _remove.Enabled = !Busy && target != null;
                 _send.Enabled = !Busy && _targets.Count != 0;
                 _cancel.Enabled = _active != null;
@@ -153,7 +153,7 @@ namespace MirScriptEditor
                     if (dialog.ShowDialog(this) != DialogResult.OK) return;
                     // The whole batch is refused when it would push the list past five targets.
                     // With 3 targets already listed, at most 2 files may be picked.
-                    if (dialog.FileNames.Length > 5 - _targets.Count)
+                    if (dialog.FileNames.Length > MaxTargets - _targets.Count)
                     {
                         _status.Text = "最多选择 5 个目标，请减少所选文件数。";
                         return;
@@ -187,7 +187,7 @@ namespace MirScriptEditor
                                     // (524288 bytes) applies to the file actually opened.
                                     // Oversized files count as rejected and are never opened in
                                     // the editor.
-                                    if (input.Length > 524288L) { rejected++; continue; }
+                                    if (input.Length > MaxDiskBytes) { rejected++; continue; }
                                     CheckFileTarget(full, root);
                                     _editor.OpenEditor(full, false, true);
                                 }
@@ -211,7 +211,7 @@ namespace MirScriptEditor
 
             private bool AddTarget(TabPage page, string path, string selection, string root)
             {
-                if (_targets.Count >= 5)
+                if (_targets.Count >= MaxTargets)
                 {
                     _status.Text = "最多选择 5 个目标。";
                     return false;
@@ -323,7 +323,7 @@ namespace MirScriptEditor
                     {
                         // The 512 KiB limit is enforced here too. A file that grew since it was
                         // added fails the hash and is treated as unverifiable.
-                        if (input.Length > 524288L) throw new IOException();
+                        if (input.Length > MaxDiskBytes) throw new IOException();
                         CheckFileTarget(target.Path, target.Version);
                         // The hash is computed from the same pinned, rechecked stream. It is
                         // compared as a Base64 string against the value taken when the prompt was

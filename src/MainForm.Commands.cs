@@ -116,9 +116,9 @@ namespace MirScriptEditor
                             return false;
                         }
                 }
-                // Setting 0 saves as code page 936, setting 1 as UTF-8 without a BOM, and any
+                // EncodingAnsi saves as code page 936, EncodingUtf8 as UTF-8 without a BOM, and any
                 // other value keeps the tab's own encoding.
-                System.Text.Encoding enc = _cfg.SaveEncoding == 0 ? System.Text.Encoding.GetEncoding(936) : _cfg.SaveEncoding == 1 ? new System.Text.UTF8Encoding(false) : _tabEncoding[page];
+                System.Text.Encoding enc = _cfg.SaveEncoding == ConfigManager.EncodingAnsi ? System.Text.Encoding.GetEncoding(936) : _cfg.SaveEncoding == ConfigManager.EncodingUtf8 ? new System.Text.UTF8Encoding(false) : _tabEncoding[page];
                 // Clone first, because shared encoding instances are read-only and the fallback
                 // cannot be set on them.
                 enc = (System.Text.Encoding)enc.Clone();

@@ -10,7 +10,7 @@ namespace MirScriptEditor
         {
             // The update helper mode returns before any crash handlers or UI are set up, so it
             // runs with no window and no error.log logging.
-            if (args.Length > 0 && args[0] == "--install-mir-update")
+            if (args.Length > 0 && args[0] == UpdateInstaller.HelperArgument)
             {
                 UpdateInstaller.RunHelper(args);
                 return;

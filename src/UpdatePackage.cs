@@ -131,9 +131,9 @@ namespace MirScriptEditor {
                         }
                         using (FileStream marker = CreateStagedFile(Path.Combine(stageDirectory, ManifestName))) {
                             byte[] markerBytes = Utf8.GetBytes(manifest.RawJson);
-                            // The 32768-byte cap matches the one ValidateStaged applies when it
+                            // The ManifestLimit cap matches the one ValidateStaged applies when it
                             // reads the marker back.
-                            if (markerBytes.Length == 0 || markerBytes.Length > 32768)
+                            if (markerBytes.Length == 0 || markerBytes.Length > UpdateDialog.ManifestLimit)
                                 throw new InvalidDataException("更新清单超过允许的大小。");
                             marker.Write(markerBytes, 0, markerBytes.Length);
                         }
@@ -172,7 +172,7 @@ namespace MirScriptEditor {
                 EnsureOrdinaryPath(Path.Combine(stageDirectory, "helper.exe"));
                 UpdateDialog.Manifest manifest;
                 using (FileStream marker = OpenStagedFile(Path.Combine(stageDirectory, ManifestName))) {
-                    if (marker.Length == 0 || marker.Length > 32768) throw new InvalidDataException("暂存更新清单大小无效。");
+                    if (marker.Length == 0 || marker.Length > UpdateDialog.ManifestLimit) throw new InvalidDataException("暂存更新清单大小无效。");
                     byte[] markerBytes = new byte[(int)marker.Length];
                     Fill(marker, markerBytes, markerBytes.Length);
                     manifest = UpdateDialog.ParseManifest(Utf8.GetString(markerBytes));
@@ -424,7 +424,7 @@ namespace MirScriptEditor {
                 int attributes = ZipAttributes == null ? 0 : (int)ZipAttributes.GetValue(entry, null);
                 int typeBits = (attributes >> 16) & 0xF000;
                 if (!string.Equals(entry.FullName, ZipEntryName, StringComparison.Ordinal)
-                    || (attributes & (0x0400 | 0x0010)) != 0
+                    || (attributes & (int)(FileAttributes.ReparsePoint | FileAttributes.Directory)) != 0
                     || (typeBits != 0 && typeBits != 0x8000) || entry.Length <= 0 || entry.Length > MaxPayload)
                     throw new InvalidDataException("ZIP 必须只含根目录下的普通文件渣渣辉编辑器.exe，且解压后不超过 128 MiB。");
                 // In compare mode the staged file is read next to the ZIP entry byte by byte, so a
