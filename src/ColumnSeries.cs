@@ -70,11 +70,11 @@ namespace MirScriptEditor
                     error = "选区第 " + (i + 1) + " 行结果超出整数范围。";
                     return false;
                 }
-                int sign = Sign(source[0]) ? 1 : 0;
+                int signLength = Sign(source[0]) ? 1 : 0;
                 string digits = Math.Abs(next).ToString(CultureInfo.InvariantCulture);
                 // A leading zero in the source pads the new digits to the source width, so "007"
                 // followed by step 1 yields "008".
-                if (source[sign] == '0') digits = digits.PadLeft(source.Length - sign, '0');
+                if (source[signLength] == '0') digits = digits.PadLeft(source.Length - signLength, '0');
                 // A '+' is kept only while the value stays non-negative.
                 result[i] = (next < 0 ? "-" : source[0] == '+' ? "+" : "") + digits;
             }

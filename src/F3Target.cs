@@ -100,10 +100,10 @@ namespace MirScriptEditor
         {
             second = 0;
             optional = false;
-            bool gom = engine == "新GOM"; bool lingfeng = engine == "翎风"; bool m2 = engine == "996M2 PC";
+            bool newGom = engine == "新GOM"; bool lingfeng = engine == "翎风"; bool engine996 = engine == "996M2 PC";
             // ESP commands are never enabled under the 996M2 PC engine, whatever the caller
             // passes.
-            esp = esp && !m2;
+            esp = esp && !engine996;
             switch (command)
             {
                 case "CHECKTEXTLIST": case "ADDTEXTLIST": case "ADDTEXTLISTEX": case "DELTEXTLIST": case "CHECKCONTAINSTEXTLIST":
@@ -117,27 +117,27 @@ namespace MirScriptEditor
                 case "CHECKCONTAINSTEXTLISTEX":
                     return lingfeng ? 1 : 0;
                 case "GETSTRINGPOSEX":
-                    return gom || m2 ? 1 : 0;
+                    return newGom || engine996 ? 1 : 0;
                 case "GETLISTSTRINGEX": case "GETRANDOMTEXTS": case "READCACHECONFIGFILEITEM": case "WRITECACHECONFIGFILEITEM": case "NEWREADCSV": case "NEWDQCSV": case "GETHLCSV": case "GETGJCSV": case "SORTGUILDTOLIST":
-                    return m2 ? 1 : 0;
+                    return engine996 ? 1 : 0;
                 case "DELCONFIGFILEITEM": case "DELCONFIGFILESECTION":
-                    return gom || lingfeng || esp ? 1 : 0;
+                    return newGom || lingfeng || esp ? 1 : 0;
                 case "CSVFINDTEXTROW": case "CSVGETCELLINFO": case "CSVGETCELLTEXT": case "CSVOPENCACHE": case "GETTEXTLINECOUNT":
-                    return gom || lingfeng ? 1 : 0;
-                case "DELETEFILE": case "DELTEXT": case "GUILDSAVETOLIST": return gom || m2 ? 1 : 0;
+                    return newGom || lingfeng ? 1 : 0;
+                case "DELETEFILE": case "DELTEXT": case "GUILDSAVETOLIST": return newGom || engine996 ? 1 : 0;
                 case "FILEEXISTS": case "LOADFILETOMEMORY": case "LOADFILETOMEMORYEX": case "GETRANDOMLINETEXTEX": case "CHECKNAMELIST": case "REDENVELOPESAVETOLIST":
-                    return gom ? 1 : 0;
+                    return newGom ? 1 : 0;
                 case "DELTEXTLISTLINE": case "GETCACHERANDOMTEXT": case "GETMULTIRANDOMTEXT": case "INSERTLINE": case "WRITELINE": case "EXCHANGELINETEXT": case "CACHEEXCHANGELINETEXT":
                 case "ADDNAMEDATELIST": case "DELNAMEDATELIST": case "CHANGEHUMNAMEFILE": case "SETDUMMYPICKITEMFILE": case "CHECKBAGITEMS": case "CACHECHECKBAGITEMS":
                     return lingfeng ? 1 : 0;
                 case "LOADVAR":
                     return 3;
                 case "SAVEVAR":
-                    return m2 ? 0 : 3;
+                    return engine996 ? 0 : 3;
                 case "INCFILELIST":
-                    return gom || m2 ? 3 : 0;
+                    return newGom || engine996 ? 3 : 0;
                 case "INCFILTLIST":
-                    return gom ? 3 : 0;
+                    return newGom ? 3 : 0;
                 case "SORTHUMVARTOLIST":
                     // For example, under 翎风 the first path is argument 3 and an optional second
                     // path is argument 5. Otherwise they are 2 and 4.
@@ -148,7 +148,7 @@ namespace MirScriptEditor
                 case "SORTVARTOLIST":
                     second = 3; return 2;
                 case "COPYFILE":
-                    second = 2; return gom || lingfeng || esp ? 1 : 0;
+                    second = 2; return newGom || lingfeng || esp ? 1 : 0;
                 case "ESPCOPYFILE":
                     second = 2; return esp ? 1 : 0;
                 case "ESPFILESET":

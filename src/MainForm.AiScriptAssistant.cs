@@ -216,9 +216,9 @@ namespace MirScriptEditor
                     _status.Text = "最多选择 5 个目标。";
                     return false;
                 }
-                string label;
+                string openPath;
                 EditorBox editor;
-                if (page == null || !_editor._tabPath.TryGetValue(page, out label) || !SamePath(label, path) || !_editor._tabEditor.TryGetValue(page, out editor) || editor.TextBox.ReadOnly)
+                if (page == null || !_editor._tabPath.TryGetValue(page, out openPath) || !SamePath(openPath, path) || !_editor._tabEditor.TryGetValue(page, out editor) || editor.TextBox.ReadOnly)
                 {
                     _status.Text = "未找到与所选路径匹配的可编辑标签。";
                     return false;
@@ -309,7 +309,7 @@ namespace MirScriptEditor
                 SyncCheckParents(root, path);
                 // This checks the path for links and confirms the file still exists. It runs after
                 // the parent-directory check, so both must pass on each call.
-                if (!IsVariablePathUnlinked(path) || !File.Exists(path)) throw new IOException();
+                if (!IsPathUnlinked(path) || !File.Exists(path)) throw new IOException();
             }
 
             private string ReadDiskHash(AiTarget target)
@@ -338,10 +338,10 @@ namespace MirScriptEditor
                 reason = "版本选择已变动";
                 if (target.Invalid || !VersionMatches(target.VersionSelection, target.Version)) return false;
                 reason = "标签已关闭、移动或不可编辑";
-                string label; EditorBox editor;
+                string openPath; EditorBox editor;
                 // A target stays usable only while its tab is open, still maps to the same path,
                 // still uses the same EditorBox instance and is writable.
-                if (!_editor._centerTabs.TabPages.Contains(target.Page) || !_editor._tabPath.TryGetValue(target.Page, out label) || !SamePath(target.Path, label) || !_editor._tabEditor.TryGetValue(target.Page, out editor) || !ReferenceEquals(editor, target.Editor) || editor.TextBox.ReadOnly) return false;
+                if (!_editor._centerTabs.TabPages.Contains(target.Page) || !_editor._tabPath.TryGetValue(target.Page, out openPath) || !SamePath(target.Path, openPath) || !_editor._tabEditor.TryGetValue(target.Page, out editor) || !ReferenceEquals(editor, target.Editor) || editor.TextBox.ReadOnly) return false;
                 reason = null; return true;
             }
 

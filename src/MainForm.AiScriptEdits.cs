@@ -110,9 +110,9 @@ namespace MirScriptEditor
                 if (Busy || _targets.Count == 0) return; string requirement = _requirement.Text, model = _model.Text.Trim(), key = _key.Text.Trim();
                 if (string.IsNullOrWhiteSpace(requirement) || requirement.Length > MaxRequirementChars || model.Length == 0 || model.Length > 256 || model.IndexOfAny(new[] { '\r', '\n', '\0' }) >= 0 || key.IndexOfAny(new[] { '\r', '\n', '\0' }) >= 0) { _status.Text = "请填写有效的模型名、API Key（可留空）和不超过 8000 字符的需求。"; return; }
                 Uri endpoint; try { endpoint = ParseAiScriptEndpoint(_endpoint.Text.Trim()); } catch (ArgumentException ex) { _status.Text = ex.Message; return; }
-                // search stays null until confirmation passes. The IOException message and the
+                // request stays null until confirmation passes. The IOException message and the
                 // finally block use that to tell "nothing sent" from "request failed".
-                _preparing = true; ResetResults(); var buffers = new Dictionary<string, string>(StringComparer.Ordinal); CancellationTokenSource search = null;
+                _preparing = true; ResetResults(); var buffers = new Dictionary<string, string>(StringComparer.Ordinal); CancellationTokenSource request = null;
                 try
                 {
                     int total = 0; foreach (AiTarget t in _targets)
@@ -137,45 +137,45 @@ namespace MirScriptEditor
                     // because the editor stays usable while it is open. What was confirmed must
                     // still match what gets sent.
                     foreach (AiTarget t in _targets) { string failure; if (t.Snapshot == null || !ValidateTarget(t, true, out failure)) { _status.Text = "确认期间目标已变化；未发出请求，请重新核对。"; return; } }
-                    _editor._cfg.AiScriptEndpoint = endpoint.AbsoluteUri; _editor._cfg.AiScriptModel = model; _active = search = new CancellationTokenSource();
+                    _editor._cfg.AiScriptEndpoint = endpoint.AbsoluteUri; _editor._cfg.AiScriptModel = model; _active = request = new CancellationTokenSource();
                     _preparing = false;
                     foreach (AiTarget t in _targets) SetTargetState(t, "等待 AI");
                     _status.Text = "等待 AI 返回修改建议，编辑器可继续使用。"; UpdateActions();
-                    string rawText = await RequestAiScriptAsync(endpoint, key, model, prompt, search.Token);
+                    string rawText = await RequestAiScriptAsync(endpoint, key, model, prompt, request.Token);
                     // A cancel, a newer request or Dispose replaces or clears _active, so a late
                     // reply from an older request is dropped here without touching any target.
-                    if (!ReferenceEquals(_active, search) || IsDisposed) return;
+                    if (!ReferenceEquals(_active, request) || IsDisposed) return;
                     Dictionary<string, List<AiScriptEdit>> suggestions = ParseAiScriptResponse(rawText, buffers);
                     // If any suggested text contains the key, the whole reply is rejected rather
                     // than letting the key reach an editor buffer.
                     if (key.Length > 0) foreach (var edits in suggestions.Values) foreach (var edit in edits) if (edit.Text.IndexOf(key, StringComparison.Ordinal) >= 0) throw new InvalidDataException();
-                    int total_edits = 0, invalid = 0;
+                    int targetsWithEdits = 0, invalid = 0;
                     foreach (AiTarget t in _targets)
                     {
                         string failure; if (!ValidateTarget(t, false, out failure)) { InvalidateTarget(t, failure); invalid++; continue; }
-                        // total_edits counts targets that have edits, not the individual edits.
-                        if (suggestions.ContainsKey(t.Row.Text)) { t.Edits = PrepareEdits(t.Snapshot, suggestions[t.Row.Text]); if (t.Edits.Count > 0) { SetTargetState(t, "修改待确认（" + t.Edits.Count + " 项）"); total_edits++; continue; } }
+                        // targetsWithEdits counts targets that have edits, not the individual edits.
+                        if (suggestions.ContainsKey(t.Row.Text)) { t.Edits = PrepareEdits(t.Snapshot, suggestions[t.Row.Text]); if (t.Edits.Count > 0) { SetTargetState(t, "修改待确认（" + t.Edits.Count + " 项）"); targetsWithEdits++; continue; } }
                         t.Snapshot = null; t.Edits = null; SetTargetState(t, "没有修改建议");
                     }
-                    _status.Text = total_edits == 0 ? "没有可应用的修改建议。" : "请逐文件预览和应用；不会自动保存。"; if (invalid != 0) _status.Text += " " + invalid + " 个目标已失效。";
+                    _status.Text = targetsWithEdits == 0 ? "没有可应用的修改建议。" : "请逐文件预览和应用；不会自动保存。"; if (invalid != 0) _status.Text += " " + invalid + " 个目标已失效。";
                 }
-                catch (TimeoutException) { FailRequest(search, "AI 请求超时，未修改任何编辑缓冲区。"); }
-                catch (OperationCanceledException) { FailRequest(search, "请求已取消，未修改任何编辑缓冲区。"); }
-                catch (InvalidDataException) { FailRequest(search, "AI 返回了无效或超限的修改建议，未修改任何编辑缓冲区。"); }
-                catch (IOException) { FailRequest(search, search == null ? "无法读取目标，或目标文件过大、路径变动。未发送请求。" : "AI 接口请求失败，请检查连接和接口设置。"); }
-                catch (Win32Exception) { FailRequest(search, "无法锁定目标路径并确认文件。未修改任何编辑缓冲区。"); }
-                catch (UnauthorizedAccessException) { FailRequest(search, "无法访问目标或请求接口，未修改任何编辑缓冲区。"); }
-                catch (System.Security.SecurityException) { FailRequest(search, "目标或接口未获访问权限，未修改任何编辑缓冲区。"); }
-                catch (ArgumentException) { FailRequest(search, "接口设置、目标或返回内容不合法，未修改任何编辑缓冲区。"); }
+                catch (TimeoutException) { FailRequest(request, "AI 请求超时，未修改任何编辑缓冲区。"); }
+                catch (OperationCanceledException) { FailRequest(request, "请求已取消，未修改任何编辑缓冲区。"); }
+                catch (InvalidDataException) { FailRequest(request, "AI 返回了无效或超限的修改建议，未修改任何编辑缓冲区。"); }
+                catch (IOException) { FailRequest(request, request == null ? "无法读取目标，或目标文件过大、路径变动。未发送请求。" : "AI 接口请求失败，请检查连接和接口设置。"); }
+                catch (Win32Exception) { FailRequest(request, "无法锁定目标路径并确认文件。未修改任何编辑缓冲区。"); }
+                catch (UnauthorizedAccessException) { FailRequest(request, "无法访问目标或请求接口，未修改任何编辑缓冲区。"); }
+                catch (System.Security.SecurityException) { FailRequest(request, "目标或接口未获访问权限，未修改任何编辑缓冲区。"); }
+                catch (ArgumentException) { FailRequest(request, "接口设置、目标或返回内容不合法，未修改任何编辑缓冲区。"); }
                 finally
                 {
-                    if (search != null) search.Dispose();
-                    if (!IsDisposed && (search == null || ReferenceEquals(_active, search)))
+                    if (request != null) request.Dispose();
+                    if (!IsDisposed && (request == null || ReferenceEquals(_active, request)))
                     {
                         // Nothing was sent, so snapshots taken during preparation are discarded
                         // and _preparing is cleared here.
-                        if (search == null) { _preparing = false; foreach (AiTarget t in _targets) t.Snapshot = null; }
-                        if (ReferenceEquals(_active, search)) _active = null; ShowTargetEdits();
+                        if (request == null) { _preparing = false; foreach (AiTarget t in _targets) t.Snapshot = null; }
+                        if (ReferenceEquals(_active, request)) _active = null; ShowTargetEdits();
                     }
                 }
             }

@@ -486,7 +486,7 @@ namespace MirScriptEditor
         private void RefreshVersionCheckStatus()
         {
             if (_versionCheckProgress == null) return;
-            var elapsed = _versionCheckProgress.Elapsed.Elapsed;
+            var elapsed = _versionCheckProgress.Clock.Elapsed;
             // Minutes are not wrapped at an hour, so 75 minutes shows as 75:00.
             _versionCheckStatus.Text = _versionCheckMessage + "  ·  " + (int)elapsed.TotalMinutes + ":" +
                 elapsed.Seconds.ToString("00") + "  ·  已扫描 " + _versionCheckProgress.Scanned + " 个文件";
@@ -529,7 +529,7 @@ namespace MirScriptEditor
                 ResolveSelectedVersionRoot(current), StringComparison.OrdinalIgnoreCase);
         }
 
-        private void CheckCurrentScript()
+        private void CheckVersionScripts()
         {
             StartVersionScriptCheck(false);
         }

@@ -297,9 +297,9 @@ namespace MirScriptEditor
                     if (t[i] == '\n' || t[i] == '\r' && (i + 1 == t.Length || t[i + 1] != '\n')) lineCount++;
                 System.Text.Encoding encoding = _tabEncoding[p];
                 // The encoding label is clickable only for tabs that have a disk state.
-                bool confirmed = _diskState.ContainsKey(p);
+                bool hasDiskState = _diskState.ContainsKey(p);
                 SetStatusText(_lblEncoding, EncodingLabel(encoding));
-                _lblEncoding.IsLink = confirmed;
+                _lblEncoding.IsLink = hasDiskState;
                 _lblEncoding.Visible = true;
                 // Measured with a fresh encoding for the same code page, so its default
                 // replacement fallback lets unencodable characters count instead of throwing. The

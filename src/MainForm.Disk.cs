@@ -78,7 +78,7 @@ namespace MirScriptEditor
         // === Disk replace ===
 
         // Paths of tabs with unsaved edits: a replace leaves those files alone.
-        private IEnumerable<string> OpenTabPaths()
+        private IEnumerable<string> UnsavedTabPaths()
         {
             foreach (KeyValuePair<TabPage, string> tab in _tabPath)
                 if (tab.Value != null && _tabDirty[tab.Key]) yield return tab.Value;
@@ -86,7 +86,7 @@ namespace MirScriptEditor
 
         private HashSet<string> SnapshotDiskReplaceTabs()
         {
-            return new HashSet<string>(OpenTabPaths(), StringComparer.OrdinalIgnoreCase);
+            return new HashSet<string>(UnsavedTabPaths(), StringComparer.OrdinalIgnoreCase);
         }
 
         /// <summary>
@@ -264,7 +264,7 @@ namespace MirScriptEditor
         /// </summary>
         private void VisitVersionScripts(string root, CancellationToken token, Action<string> visit, Action skipped)
         {
-            string envir = VariableEnvir(root);
+            string envir = EnvirDirectory(root);
             foreach (string folder in VersionScriptDirectories)
             {
                 Stack<string> pending = new Stack<string>();

@@ -18,7 +18,7 @@ namespace MirScriptEditor
             var sourceText = _tabEditor[source].TextBox.Text;
             // Only the first header in the open script matters; jumping there ends the method
             // before any version root is resolved or a background search is started.
-            foreach (var _ in FindScriptHeaders(sourceText, header, CancellationToken.None)) { FocusScriptJump(source, _.Item1, header.Length); return; }
+            foreach (var hit in FindScriptHeaders(sourceText, header, CancellationToken.None)) { FocusScriptJump(source, hit.Item1, header.Length); return; }
             var root = ResolveSelectedVersionRoot(_cfg.CurServerDir);
             if (root == null)
             {
@@ -248,7 +248,7 @@ namespace MirScriptEditor
                     var query = new DiskReplaceQuery(root.Text.Trim(), find.Text.Trim(), replacement.Text, extensions.Text.Trim());
                     // The paths of open tabs are captured on the UI thread before the worker
                     // starts, so the worker never touches the tabs.
-                    var open = new HashSet<string>(OpenTabPaths(), StringComparer.OrdinalIgnoreCase);
+                    var open = new HashSet<string>(UnsavedTabPaths(), StringComparer.OrdinalIgnoreCase);
                         var result = await Task.Run(() => ScanDiskReplace(query, open));
                         // The result is discarded if the inputs now differ from the snapshot taken
                         // at the start, or if another preview already set pending.
@@ -266,7 +266,7 @@ namespace MirScriptEditor
                     // The plan is copied and the backup choice is read before the await, so later
                     // UI changes cannot change what is committed.
                     var query = pending; var plan = rows.ToList(); bool keepBackup = backup.Checked; setBusy(true);
-                    var open = new HashSet<string>(OpenTabPaths(), StringComparer.OrdinalIgnoreCase);
+                    var open = new HashSet<string>(UnsavedTabPaths(), StringComparer.OrdinalIgnoreCase);
                     try {
                         var result = await Task.Run(() => CommitDiskReplace(query, plan, open, keepBackup));
                         // The display is updated only if the preview this commit was based on is

@@ -184,7 +184,7 @@ namespace MirScriptEditor
         // The temporary file sits in the target's directory so Move and Replace stay on one
         // volume.
         string tempPath = Path.Combine(Path.GetDirectoryName(row.Path), Guid.NewGuid().ToString("N") + ".tmp");
-        bool committed = false;
+        bool tempPending = false;
         try
         {
           using (FileStream temp = new FileStream(tempPath, FileMode.CreateNew, FileAccess.Write, FileShare.None))
@@ -192,7 +192,7 @@ namespace MirScriptEditor
           {
             // Writing over the file being synced from is refused outright, so the source can never
             // be replaced by its own backup cycle.
-            committed = true;
+            tempPending = true;
             writer.Write(text);
           }
           // Move fails if a file appeared at a previously missing target, and Replace needs an
@@ -200,10 +200,10 @@ namespace MirScriptEditor
           // means earlier backups are never overwritten.
           if (current.State == "缺失") File.Move(tempPath, row.Path);
           else File.Replace(tempPath, row.Path, backup ? (row.Path + "." + Guid.NewGuid().ToString("N") + ".bak") : null);
-          committed = false;
+          tempPending = false;
           row.State = "相同";
         }
-        finally { if (committed && File.Exists(tempPath)) File.Delete(tempPath); }
+        finally { if (tempPending && File.Exists(tempPath)) File.Delete(tempPath); }
       }
     }
 

@@ -423,7 +423,7 @@ namespace MirScriptEditor
             if (!File.Exists(path)) return false;
             try
             {
-                if (!IsVariablePathUnlinked(path)) return false;
+                if (!IsPathUnlinked(path)) return false;
                 HashSet<string> tabs = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 foreach (KeyValuePair<TabPage, string> entry in _tabPath)
                     if (entry.Key != document && entry.Value != null)
@@ -433,8 +433,8 @@ namespace MirScriptEditor
                         if (SamePath(entry.Value, path)) return false;
                         tabs.Add(entry.Value);
                     }
-                using (SafeFileHandle replaced = OpenDiskReplaceFile(path, 7))
-                    return DiskReplaceProtection(ReadDiskReplaceInfo(replaced), DiskReplaceTabIdentities(tabs)) == null;
+                using (SafeFileHandle handle = OpenDiskReplaceFile(path, 7))
+                    return DiskReplaceProtection(ReadDiskReplaceInfo(handle), DiskReplaceTabIdentities(tabs)) == null;
             }
             catch (Win32Exception) { return false; } catch (IOException) { return false; }
             catch (UnauthorizedAccessException) { return false; } catch (System.Security.SecurityException) { return false; }

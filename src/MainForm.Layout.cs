@@ -196,17 +196,17 @@ namespace MirScriptEditor
             {
                 Rectangle r = _centerTabs.GetTabRect(e.Index);
                 bool active = e.Index == _centerTabs.SelectedIndex;
-                ColorScheme _colll = ColorScheme.Active(_cfg);
-                Color fg = active ? _colll.TabSelectedForeColor : _colll.TabNormalForeColor;
+                ColorScheme scheme = ColorScheme.Active(_cfg);
+                Color fg = active ? scheme.TabSelectedForeColor : scheme.TabNormalForeColor;
                 // The full rectangle is filled with the strip colour first, then inset by 1 px for
                 // the tab colour, which leaves a 1 px frame.
-                using (SolidBrush bg = new SolidBrush(_colll.TabBackColor))
+                using (SolidBrush bg = new SolidBrush(scheme.TabBackColor))
                     e.Graphics.FillRectangle(bg, r);
-                using (SolidBrush tb = new SolidBrush(active ? _colll.TabSelectedBackColor : _colll.TabNormalBackColor))
+                using (SolidBrush tb = new SolidBrush(active ? scheme.TabSelectedBackColor : scheme.TabNormalBackColor))
                     e.Graphics.FillRectangle(tb, Rectangle.Inflate(r, -1, -1));
                 // The active tab gets a 3 px highlight bar along its top edge.
                 if (active)
-                    using (SolidBrush ind = new SolidBrush(_colll.TabSelectedHighlightColor))
+                    using (SolidBrush ind = new SolidBrush(scheme.TabSelectedHighlightColor))
                         e.Graphics.FillRectangle(ind, r.X, r.Y, r.Width, 3);
                 Rectangle xr = TabCloseBounds(r);
                 bool hovered = hotClose == _centerTabs.TabPages[e.Index];

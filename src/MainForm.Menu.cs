@@ -58,7 +58,7 @@ namespace MirScriptEditor {
    op.DropDownItems.Add(reload);
    op.DropDownItems.Add(new ToolStripSeparator());
    op.DropDownItems.Add(MkI(VersionDropRateTitle, () => StartDropRateCheck(true)));
-   op.DropDownItems.Add(MkI(ScriptCheckTitle, () => CheckCurrentScript()));
+   op.DropDownItems.Add(MkI(ScriptCheckTitle, () => CheckVersionScripts()));
    _menu.Items.Add(op);
    var ins=new ToolStripMenuItem("插入");
    ins.DropDownItems.Add(MkI("插入标签（Ctrl+E）",()=>ShowQuickTags()));

@@ -238,7 +238,7 @@ namespace MirScriptEditor {
                 if (full.Length > Path.GetPathRoot(full).Length) full = full.TrimEnd(
                     Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
                 var d = new DirectoryInfo(full);
-                if (!IsVariablePathUnlinked(d.FullName)) return null;
+                if (!IsPathUnlinked(d.FullName)) return null;
                 if (IsVersionRoot(d.FullName)) return d.FullName;
                 // A path pointing inside the version is climbed back: "X\Mir200\Envir" goes to
                 // "X\Mir200" and then to "X".

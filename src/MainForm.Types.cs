@@ -561,7 +561,7 @@ namespace MirScriptEditor
         sealed class VersionCheckProgress
         {
             internal volatile int Scanned;
-            internal readonly Stopwatch Elapsed = Stopwatch.StartNew();
+            internal readonly Stopwatch Clock = Stopwatch.StartNew();
         }
         sealed partial class DocumentSearchWindow : Form
         {

@@ -123,19 +123,19 @@ namespace MirScriptEditor
             _variableJob = null;
             if (job != null) job.Cancel();
         }
-        private static bool IsVariableLink(FileAttributes attrs)
+        private static bool IsReparsePoint(FileAttributes attrs)
         {
             return (attrs & FileAttributes.ReparsePoint) != 0;
         }
-        private static bool IsVariablePathUnlinked(string path)
+        private static bool IsPathUnlinked(string path)
         {
             var pending = new Stack<string>();
             for (var current = path; current != null; current = Path.GetDirectoryName(current)) pending.Push(current);
             foreach (var item in pending)
-                if (IsVariableLink(File.GetAttributes(item))) return false;
+                if (IsReparsePoint(File.GetAttributes(item))) return false;
             return true;
         }
-        private static string VariableEnvir(string path)
+        private static string EnvirDirectory(string path)
         {
             path = Path.GetFullPath(path);
             if (path.Length > Path.GetPathRoot(path).Length) path = path.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
@@ -153,7 +153,7 @@ namespace MirScriptEditor
             {
                 try
                 {
-                    if (!IsVariablePathUnlinked(candidate)) throw new IOException("不扫描目录链接，请选择实际版本目录。");
+                    if (!IsPathUnlinked(candidate)) throw new IOException("不扫描目录链接，请选择实际版本目录。");
                     if ((File.GetAttributes(candidate) & FileAttributes.Directory) != 0) return candidate;
                 }
                 catch (FileNotFoundException)
@@ -168,7 +168,7 @@ namespace MirScriptEditor
         private VariableScan ScanVariableUsage(string path, string engine, CancellationToken token)
         {
             token.ThrowIfCancellationRequested();
-            var envir = VariableEnvir(path);
+            var envir = EnvirDirectory(path);
             var result = new VariableScan { Engine = engine };
             var pending = new Stack<string>();
             pending.Push(envir);
@@ -178,7 +178,7 @@ namespace MirScriptEditor
                 try
                 {
                     var directory = pending.Pop();
-                    if (IsVariableLink(File.GetAttributes(directory)))
+                    if (IsReparsePoint(File.GetAttributes(directory)))
                     {
                         result.Skipped++;
                         continue;
@@ -191,7 +191,7 @@ namespace MirScriptEditor
                             var childAttributes = File.GetAttributes(child);
                             var childIsDirectory = (childAttributes & FileAttributes.Directory) != 0;
                             if (!childIsDirectory && !IsScriptFile(child)) continue;
-                            if (IsVariableLink(childAttributes))
+                            if (IsReparsePoint(childAttributes))
                             {
                                 result.Skipped++;
                                 continue;

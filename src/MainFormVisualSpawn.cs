@@ -19,7 +19,7 @@ namespace MirScriptEditor
             {
                 // Hits are followed only through paths without links. A linked path falls straight
                 // through to the "changed or unreadable" message.
-                if (IsVariablePathUnlinked(hit.Path))
+                if (IsPathUnlinked(hit.Path))
                 {
                     TabPage existing = null;
                     foreach (KeyValuePair<TabPage, string> tab in _tabPath)
@@ -201,7 +201,7 @@ namespace MirScriptEditor
 
         private static SpawnFileSnapshot ReadSpawnSnapshot(string path)
         {
-            if (!IsVariablePathUnlinked(path))
+            if (!IsPathUnlinked(path))
                 throw new IOException("路径包含链接：" + path);
             using (SafeFileHandle handle = MainForm.OpenDiskReplaceFile(path, 1u))
             {
@@ -226,7 +226,7 @@ namespace MirScriptEditor
                 string version = ResolveSelectedVersionRoot(_cfg.CurServerDir);
                 if (version == null)
                     throw new IOException("请先选用有 Envir 的服务端版本。");
-                string envir = VariableEnvir(version);
+                string envir = EnvirDirectory(version);
                 string path = Path.Combine(envir, "MonGen.txt");
                 SpawnFileSnapshot original = ReadSpawnSnapshot(path);
                 Encoding encoding;
@@ -262,7 +262,7 @@ namespace MirScriptEditor
                     string mapPath = Path.Combine(mapDirectory, name);
                     if (!File.Exists(mapPath))
                         throw new FileNotFoundException("缺少底图：" + name);
-                    if (!IsVariablePathUnlinked(mapPath))
+                    if (!IsPathUnlinked(mapPath))
                         throw new IOException("不读取链接底图：" + name);
                     return MapSpawnData.ReadGrid(mapPath);
                 }, delegate(MapSpawnData draft)
@@ -449,9 +449,9 @@ namespace MirScriptEditor
                 return ".";
             // Paths outside the version root, or through a link, yield null. Checking root plus
             // a separator avoids matching a sibling such as "Server2" against root "Server".
-            if (!full.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) || !IsVariablePathUnlinked(full))
+            if (!full.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) || !IsPathUnlinked(full))
                 return null;
-            string envir = VariableEnvir(version).TrimEnd('\\', '/');
+            string envir = EnvirDirectory(version).TrimEnd('\\', '/');
             if (SamePath(full, envir))
                 return OftenEnvirPath;
             // Paths under Envir are stored relative to OftenEnvirPath, so they still resolve if
@@ -597,9 +597,9 @@ namespace MirScriptEditor
             if (path == ".")
                 return version;
             if (SamePath(path, OftenEnvirPath))
-                return VariableEnvir(version);
+                return EnvirDirectory(version);
             if (path.StartsWith(OftenEnvirPath + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
-                return Path.Combine(VariableEnvir(version), path.Substring(OftenEnvirPath.Length + 1));
+                return Path.Combine(EnvirDirectory(version), path.Substring(OftenEnvirPath.Length + 1));
             return Path.Combine(version, path);
         }
 

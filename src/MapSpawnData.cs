@@ -246,10 +246,10 @@ namespace MirScriptEditor
                 for (int i = 0; i < values.Length; i++)
                 {
                     if (values[i] == null) continue;
-                    int start2 = sourceRow.Offset + sourceRow.Fields[i].Index;
-                    output.Append(_source, start, start2 - start);
+                    int fieldStart = sourceRow.Offset + sourceRow.Fields[i].Index;
+                    output.Append(_source, start, fieldStart - start);
                     output.Append(values[i]);
-                    start = start2 + sourceRow.Fields[i].Length;
+                    start = fieldStart + sourceRow.Fields[i].Length;
                 }
                 if (row.ColorCode != (sourceRow.ColorField == null ? null : sourceRow.ColorField.Value))
                 {

@@ -456,7 +456,7 @@ namespace MirScriptEditor {
                 for (int i = 0; i < _rows.Count; i++) {
                     MapSpawnData.Row row = _rows[i];
                     if (!InBounds(row.X, row.Y)) continue;
-                    PointF map = ScreenPoint(row.X, row.Y); double dx = map.X - p.X, dy = map.Y - p.Y, d = dx * dx + dy * dy;
+                    PointF screen = ScreenPoint(row.X, row.Y); double dx = screen.X - p.X, dy = screen.Y - p.Y, d = dx * dx + dy * dy;
                     if (d < best || (d == best && row == _selected)) { best = d; bestIndex = i; }
                 }
                 return bestIndex;

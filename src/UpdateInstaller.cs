@@ -52,7 +52,7 @@ namespace MirScriptEditor
         }
         internal static void RunHelper(string[] args)
         {
-            string stage = LongPath(Path.GetDirectoryName(Application.ExecutablePath)), backup = Path.Combine(stage, BackupName); bool failed = false;
+            string stage = LongPath(Path.GetDirectoryName(Application.ExecutablePath)), backup = Path.Combine(stage, BackupName); bool showErrors = false;
             try
             {
                 string token = GetToken(stage);
@@ -93,7 +93,7 @@ namespace MirScriptEditor
                             // From here on the old editor may be gone, so any exception is shown
                             // to the user; earlier exits stay silent because the editor still
                             // throws its own error when "accepted" never arrives.
-                            failed = true;
+                            showErrors = true;
                             try
                             {
                                 if (!process.WaitForExit(60000)) throw new IOException("原编辑器未退出，更新已取消。");
@@ -115,7 +115,7 @@ namespace MirScriptEditor
             }
             catch (Exception ex)
             {
-                if (failed)
+                if (showErrors)
                 {
                     string recovery = File.Exists(backup) ? Environment.NewLine + "原 EXE 的备份：" + backup : "";
                     MessageBox.Show("更新未完成：" + ex.Message + recovery, "在线更新", MessageBoxButtons.OK, MessageBoxIcon.Warning);

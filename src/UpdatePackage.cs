@@ -29,7 +29,7 @@ namespace MirScriptEditor {
         private static readonly UTF8Encoding Utf8 = new UTF8Encoding(false, true);
         private static readonly SecurityIdentifier SystemSid =
             new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
-        private static readonly PropertyInfo ZipAttributes =
+        private static readonly PropertyInfo ExternalAttributesProperty =
             typeof(ZipArchiveEntry).GetProperty("ExternalAttributes");
         // Mono outside Windows has no Windows ACLs (no WindowsIdentity.User, no GetAccessControl):
         // there the stage is made private (mode 0700) by the Win32 stand-in's CreateDirectoryW.
@@ -129,13 +129,13 @@ namespace MirScriptEditor {
                             using (FileStream payload = CreateStagedFile(Path.Combine(stageDirectory, PayloadName)))
                                 ProcessPayload(zip, payload, false, clock);
                         }
-                        using (FileStream marker = CreateStagedFile(Path.Combine(stageDirectory, ManifestName))) {
-                            byte[] markerBytes = Utf8.GetBytes(manifest.RawJson);
+                        using (FileStream manifestFile = CreateStagedFile(Path.Combine(stageDirectory, ManifestName))) {
+                            byte[] manifestBytes = Utf8.GetBytes(manifest.RawJson);
                             // The ManifestLimit cap matches the one ValidateStaged applies when it
-                            // reads the marker back.
-                            if (markerBytes.Length == 0 || markerBytes.Length > UpdateDialog.ManifestLimit)
+                            // reads the manifest back.
+                            if (manifestBytes.Length == 0 || manifestBytes.Length > UpdateDialog.ManifestLimit)
                                 throw new InvalidDataException("更新清单超过允许的大小。");
-                            marker.Write(markerBytes, 0, markerBytes.Length);
+                            manifestFile.Write(manifestBytes, 0, manifestBytes.Length);
                         }
                         if (progress != null) progress("正在复核已暂存的更新程序…");
                         // This runs against the files just written, and the same check is used
@@ -171,11 +171,11 @@ namespace MirScriptEditor {
                 EnsurePrivateDirectory(stageDirectory);
                 EnsureOrdinaryPath(Path.Combine(stageDirectory, "helper.exe"));
                 UpdateDialog.Manifest manifest;
-                using (FileStream marker = OpenStagedFile(Path.Combine(stageDirectory, ManifestName))) {
-                    if (marker.Length == 0 || marker.Length > UpdateDialog.ManifestLimit) throw new InvalidDataException("暂存更新清单大小无效。");
-                    byte[] markerBytes = new byte[(int)marker.Length];
-                    Fill(marker, markerBytes, markerBytes.Length);
-                    manifest = UpdateDialog.ParseManifest(Utf8.GetString(markerBytes));
+                using (FileStream manifestFile = OpenStagedFile(Path.Combine(stageDirectory, ManifestName))) {
+                    if (manifestFile.Length == 0 || manifestFile.Length > UpdateDialog.ManifestLimit) throw new InvalidDataException("暂存更新清单大小无效。");
+                    byte[] manifestBytes = new byte[(int)manifestFile.Length];
+                    Fill(manifestFile, manifestBytes, manifestBytes.Length);
+                    manifest = UpdateDialog.ParseManifest(Utf8.GetString(manifestBytes));
                 }
                 // A null current version is refused, so a staged package can never pass without a
                 // version floor.
@@ -421,7 +421,7 @@ namespace MirScriptEditor {
                 // On frameworks without ExternalAttributes the value is 0 and only the name and
                 // size checks apply. The upper 16 bits carry the Unix mode; 0x8000 is a regular
                 // file, and 0 means no type was recorded.
-                int attributes = ZipAttributes == null ? 0 : (int)ZipAttributes.GetValue(entry, null);
+                int attributes = ExternalAttributesProperty == null ? 0 : (int)ExternalAttributesProperty.GetValue(entry, null);
                 int typeBits = (attributes >> 16) & 0xF000;
                 if (!string.Equals(entry.FullName, ZipEntryName, StringComparison.Ordinal)
                     || (attributes & (int)(FileAttributes.ReparsePoint | FileAttributes.Directory)) != 0

@@ -275,12 +275,12 @@ namespace MirScriptEditor
                 {
                     throw new InvalidDataException("用户指令文件包含无效条目。");
                 }
-                bool overr = item.Name == "override";
+                bool isOverride = item.Name == "override";
                 entries.Add(new UserCommand(item.GetAttribute("engine"), item.GetAttribute("name"),
                     item.GetAttribute("category"), item.GetAttribute("syntax"), item.GetAttribute("description"),
-                    overr ? item.GetAttribute("originalName") : null,
-                    overr ? item.GetAttribute("originalSyntax") : null,
-                    overr ? item.GetAttribute("originalSource") : null));
+                    isOverride ? item.GetAttribute("originalName") : null,
+                    isOverride ? item.GetAttribute("originalSyntax") : null,
+                    isOverride ? item.GetAttribute("originalSource") : null));
             }
             // Validation runs after every entry is read, so one bad or duplicate entry rejects the
             // whole file.
