@@ -790,7 +790,7 @@ namespace MirScriptEditor
             // An unusable font name or size falls back to 新宋体 at 12 points without style.
             try
             {
-                return new Font(FontName, (float)FontSize, style);
+                return new Font(FontName, FontSize, style);
             }
             catch
             {

@@ -257,7 +257,7 @@ namespace MirScriptEditor
         {
             string root = Path.GetPathRoot(path);
             return root != null && Regex.IsMatch(root, @"^(?:[A-Z]:\\|/)$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant) &&
-                !(new DriveInfo(root).DriveType == DriveType.Network);
+                new DriveInfo(root).DriveType != DriveType.Network;
         }
 
         /// <summary>

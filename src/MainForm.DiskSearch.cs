@@ -42,8 +42,8 @@ namespace MirScriptEditor
             // alive, the tab is still open with the same name, path and GOTO section, and the
             // selected version root is unchanged. Without these checks a stale result could be
             // opened against a different tab or version.
-            var canNavigate = new Func<bool>(() => !IsDisposed && TabLookup.FindTab(source) >= 0 && _centerTabs.TabPages.Contains(source) && source.Text.TrimEnd(' ', '*') == DocumentName(sourcePath) && _tabPath.GetValueOrDefault(source) == sourcePath &&
-                _tabEditor.ContainsKey(source) && ScriptJumpHeader(GotoRequests.GetGotoSection(source.Name, source.Text)?.Section) == header && ResolveSelectedVersionRoot(_cfg.CurServerDir) == root);
+            Func<bool> canNavigate = () => !IsDisposed && TabLookup.FindTab(source) >= 0 && _centerTabs.TabPages.Contains(source) && source.Text.TrimEnd(' ', '*') == DocumentName(sourcePath) && _tabPath.GetValueOrDefault(source) == sourcePath &&
+                _tabEditor.ContainsKey(source) && ScriptJumpHeader(GotoRequests.GetGotoSection(source.Name, source.Text)?.Section) == header && ResolveSelectedVersionRoot(_cfg.CurServerDir) == root;
             try
             {
                 ShowGotoSearchStatus(header);
@@ -262,7 +262,7 @@ namespace MirScriptEditor
                     finally { if (!dialog.IsDisposed) setBusy(false); }
                 };
                 apply.Click += async delegate {
-                    if (pending == null || !MessageBox.Show(dialog, "将修改预览中的 " + rows.Count(delegate(DiskReplaceRow row) { return row.State == "待替换"; }) + " 个磁盘脚本文件。继续？", "磁盘替换", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning).Equals(DialogResult.OK)) return;
+                    if (pending == null || MessageBox.Show(dialog, "将修改预览中的 " + rows.Count(delegate(DiskReplaceRow row) { return row.State == "待替换"; }) + " 个磁盘脚本文件。继续？", "磁盘替换", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning) != DialogResult.OK) return;
                     // The plan is copied and the backup choice is read before the await, so later
                     // UI changes cannot change what is committed.
                     var query = pending; var plan = rows.ToList(); bool keepBackup = backup.Checked; setBusy(true);

@@ -126,7 +126,7 @@ namespace MirScriptEditor
                 regex.Top = wrap.Top = 71 - up;
                 prev.Top = next.Top = 102 - up;
                 UpdateReplacementHint();
-                AcceptButton = (IButtonControl)(replaceMode ? current : next);
+                AcceptButton = replaceMode ? current : next;
                 status.Text = "";
             }
 

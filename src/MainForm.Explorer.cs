@@ -216,8 +216,7 @@ namespace MirScriptEditor
 
         private string GetFileType(string ext)
         {
-            string e = ext.ToLower();
-            switch (e) {
+            switch (ext.ToLower()) {
                 case ".txt": return "文本文档";
                 case ".ini": return "配置设置";
                 case ".map": return "地图文件";
@@ -235,7 +234,7 @@ namespace MirScriptEditor
         private string FormatSize(long n)
         {
             if (n < 1024) return n + " B";
-            if (n < 1024 * 1024) { double k = n / 1024.0; return k.ToString("F1") + " KB"; }
+            if (n < 1024 * 1024) return (n / 1024.0).ToString("F1") + " KB";
             // Sizes of 1 MB and above always show in MB with one decimal; for example 1572864
             // bytes shows as "1.5 MB".
             return (n / 1048576.0).ToString("F1") + " MB";
@@ -295,9 +294,9 @@ namespace MirScriptEditor
             try {
                 s = s.Replace(" ", "");
                 // The parse uses the current culture, matching how FormatSize wrote the value.
-                if (s.EndsWith("MB")) return (long)(Double.Parse(s.TrimEnd(new char[] { 'M', 'B' })) * 1024 * 1024);
-                if (s.EndsWith("KB")) return (long)(Double.Parse(s.TrimEnd(new char[] { 'K', 'B' })) * 1024);
-                if (s.EndsWith("B")) return Int64.Parse(s.TrimEnd(new char[] { 'B' }));
+                if (s.EndsWith("MB")) return (long)(Double.Parse(s.TrimEnd('M', 'B')) * 1024 * 1024);
+                if (s.EndsWith("KB")) return (long)(Double.Parse(s.TrimEnd('K', 'B')) * 1024);
+                if (s.EndsWith("B")) return Int64.Parse(s.TrimEnd('B'));
             } catch { }
             return 0;
         }

@@ -175,10 +175,7 @@ namespace MirScriptEditor {
     ToolTipText = "矩形选区数字的递增或递减步长"
    };
    _toolbar.Items.Add(stepBox);
-   // The loop variable is copied into capturedDirection so that each button's handler keeps its
-   // own sign, 1 for "递增" and -1 for "递减".
    foreach (int direction in new int[] { 1, -1 }) {
-    int capturedDirection = direction;
     ToolStripButton but = new ToolStripButton(direction > 0 ? "递增" : "递减");
     but.Click += delegate {
      EditorBox editor = CurEditor;
@@ -196,7 +193,7 @@ namespace MirScriptEditor {
       stepBox.Focus();
       return;
      }
-     editor.ApplyColumnNumberSeries(capturedDirection * step);
+     editor.ApplyColumnNumberSeries(direction * step);
      editor.TextBox.Focus();
     };
     _toolbar.Items.Add(but);

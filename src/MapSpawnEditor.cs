@@ -102,7 +102,7 @@ namespace MirScriptEditor {
             AddButton(mapActions, "+", 34, delegate { _preview.ZoomAtCenter(1.5); });
             _position.AutoSize = true; _position.Margin = new Padding(8, 7, 0, 0); mapActions.Controls.Add(_position);
             _preview.Dock = DockStyle.Fill;
-            _preview.Hover = delegate(string text) { UpdateMapStatus(text); };
+            _preview.Hover = UpdateMapStatus;
             _preview.SelectPoint = SelectPoint;
             _preview.MovePoint = MovePoint;
             mapPanel.Controls.Add(_preview, 0, 1);

@@ -223,7 +223,6 @@ namespace MirScriptEditor
                 // Setting DialogResult closes the modal dialog. The caller then collects the
                 // package through TakePreparedUpdate.
                 DialogResult = DialogResult.OK;
-                return;
             }
             catch (Exception ex)
             {
