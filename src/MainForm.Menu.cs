@@ -206,7 +206,7 @@ namespace MirScriptEditor {
     if(_syncingBasicSelectors)return;
     string previousEngine=_cfg.Engine;
     // The first engine item shows as "老GOM" but is stored as "GOM"; the other items are stored as
-    // their display text. Line 142 maps "GOM" back to "老GOM" when loading, so both directions must
+    // their display text. The picker's initial selection maps "GOM" back to "老GOM" when loading, so both directions must
     // change together.
     _cfg.Engine=engine.SelectedIndex==0?"GOM":(string)engine.SelectedItem;
     if(_cfg.Engine!=previousEngine && _variableStatus!=null) ResetVariableQuery("引擎已更改，请重新查询。");

@@ -63,7 +63,7 @@ namespace MirScriptEditor
             async Task CheckCoreAsync()
             {
                 // Yielding first makes CheckCoreAsync hand its task back to CheckAsync before any
-                // work runs, so the finally block that clears _pending always runs after line 52
+                // work runs, so the finally block that clears _pending always runs after CheckAsync
                 // has stored it.
                 await Task.Yield();
                 try

@@ -166,7 +166,7 @@ static MonoClass *winforms_class(const char *name)
     return image ? mono_class_from_name(image, "System.Windows.Forms", name) : NULL;
 }
 
-static MonoMethod *static_method(MonoClass *cls, const char *name, int count)
+static MonoMethod *find_method(MonoClass *cls, const char *name, int count)
 {
     return cls ? mono_class_get_method_from_name(cls, name, count) : NULL;
 }
@@ -190,8 +190,8 @@ static int position_of(void *hwnd, int32_t index, POINT *point)
     int found = 0;
     attach();
     MonoClass *textbox = winforms_class("TextBoxBase");
-    if (!from_handle) from_handle = static_method(winforms_class("Control"), "FromHandle", 1);
-    if (!position) position = static_method(textbox, "GetPositionFromCharIndex", 1);
+    if (!from_handle) from_handle = find_method(winforms_class("Control"), "FromHandle", 1);
+    if (!position) position = find_method(textbox, "GetPositionFromCharIndex", 1);
     MonoObject *control = invoke(from_handle, NULL, args);
     if (control && position && mono_object_isinst(control, textbox)) {
         void *index_arg[1] = { &index };
@@ -227,8 +227,8 @@ BOOL GetUpdateRect(void *hwnd, RECT *rect, BOOL erase)
     if (rect) memset(rect, 0, sizeof *rect);
     cookie = mono_threads_enter_gc_unsafe_region(&stack);
     attach();
-    if (!from_handle) from_handle = static_method(winforms_class("Hwnd"), "ObjectFromHandle", 1);
-    if (!invalid) invalid = static_method(winforms_class("Hwnd"), "get_Invalid", 0);
+    if (!from_handle) from_handle = find_method(winforms_class("Hwnd"), "ObjectFromHandle", 1);
+    if (!invalid) invalid = find_method(winforms_class("Hwnd"), "get_Invalid", 0);
     MonoObject *window = invoke(from_handle, NULL, args);
     MonoObject *area = window ? invoke(invalid, window, NULL) : NULL;
     if (area) {
