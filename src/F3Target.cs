@@ -226,10 +226,10 @@ namespace MirScriptEditor
         {
             if (string.IsNullOrWhiteSpace(reference) || reference.IndexOfAny(Path.GetInvalidPathChars()) >= 0 ||
                 reference.IndexOfAny(new[] { '*', '?', '<', '>', '|', '"', '$', '{', '}' }) >= 0 ||
-                Regex.IsMatch(reference, @"%[^%]+%|^[A-Z][0-9]+$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)) return false;
+                Regex.IsMatch(reference, @"%[^%]+%|^[A-Z][0-9]+$", Options)) return false;
             // A single drive/root colon is a valid absolute path; every other colon
             // is an NTFS alternate data stream or device syntax.
-            bool drive = Regex.IsMatch(reference, @"^[A-Z]:\\", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+            bool drive = Regex.IsMatch(reference, @"^[A-Z]:\\", Options);
             if (reference.StartsWith("\\") || reference.IndexOf(':', drive ? 2 : 0) >= 0 || reference.EndsWith("\\")) return false;
             string fileName = Path.GetFileName(reference);
             if (fileName == "." || fileName == "..")
@@ -243,7 +243,7 @@ namespace MirScriptEditor
                 // Windows silently strips these, and ordinary device stems are
                 // still devices when given any extension.
                 if (part.EndsWith(" ", StringComparison.Ordinal) || part.EndsWith(".", StringComparison.Ordinal) ||
-                    Regex.IsMatch(part, @"^(?:CON|PRN|AUX|NUL|CONIN\$|CONOUT\$|COM[0-9¹²³]|LPT[0-9¹²³]) *(?:\.|$)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant))
+                    Regex.IsMatch(part, @"^(?:CON|PRN|AUX|NUL|CONIN\$|CONOUT\$|COM[0-9¹²³]|LPT[0-9¹²³]) *(?:\.|$)", Options))
                     return false;
             }
             return true;
@@ -256,7 +256,7 @@ namespace MirScriptEditor
         private static bool LocalPath(string path)
         {
             string root = Path.GetPathRoot(path);
-            return root != null && Regex.IsMatch(root, @"^(?:[A-Z]:\\|/)$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant) &&
+            return root != null && Regex.IsMatch(root, @"^(?:[A-Z]:\\|/)$", Options) &&
                 new DriveInfo(root).DriveType != DriveType.Network;
         }
 
@@ -314,11 +314,11 @@ namespace MirScriptEditor
             if (serverRoot == null)
                 return null;
             string parent = Path.GetDirectoryName(target);
-            bool envRoot = string.Equals(serverRoot.Name, "Mir200", StringComparison.OrdinalIgnoreCase);
+            bool serverRootIsMir200 = string.Equals(serverRoot.Name, "Mir200", StringComparison.OrdinalIgnoreCase);
             // The target must land directly in the server root, or in its parent when the server
             // root is the Mir200 folder, so deeper climbs are refused.
             if (!string.Equals(parent, serverRoot.FullName, StringComparison.OrdinalIgnoreCase) &&
-                !(envRoot && serverRoot.Parent != null && string.Equals(parent, serverRoot.Parent.FullName, StringComparison.OrdinalIgnoreCase))) return null;
+                !(serverRootIsMir200 && serverRoot.Parent != null && string.Equals(parent, serverRoot.Parent.FullName, StringComparison.OrdinalIgnoreCase))) return null;
             return TextCreationParentsAreUnlinked(target) ? parent : null;
         }
 
@@ -504,19 +504,19 @@ namespace MirScriptEditor
                         int pathIndex = PathArguments(cmd, engine, esp, out second, out optional);
                         if (pathIndex == 0)
                         {
-                            Match quest = Regex.Match(code, @"^(?:GMEXECUTE\s+)?@?(?:开始提问|StartQuest)\s+(@[^\s<>\[\]();/\\]+)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+                            Match quest = Regex.Match(code, @"^(?:GMEXECUTE\s+)?@?(?:开始提问|StartQuest)\s+(@[^\s<>\[\]();/\\]+)", Options);
                             if (quest.Success) { folder = "MapQuest_Def"; rel = "QManage"; label = quest.Groups[1].Value; break; }
                             // GOTO jumps to a section of the current file.
                             section = GotoSection(line, col);
                             if (section != null) { reason = null; return true; }
-                            Match call = Regex.Match(code, @"^#?CALL\s+(?:\[([^\]]+)\]|""([^""]+)""|(\S+))\s+(@[^\s<>\[\]();/\\]+)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+                            Match call = Regex.Match(code, @"^#?CALL\s+(?:\[([^\]]+)\]|""([^""]+)""|(\S+))\s+(@[^\s<>\[\]();/\\]+)", Options);
                             if (call.Success)
                             {
                                 folder = "QuestDiary"; rel = (call.Groups[1].Value + call.Groups[2].Value + call.Groups[3].Value).Replace('/', '\\');
                                 if (rel.StartsWith("\\") && !rel.StartsWith("\\\\")) rel = rel.Substring(1);
                                 label = call.Groups[4].Value; break;
                             }
-                            Match robotNpc = Regex.Match(code, @"^#AutoRun\s+NPC\s+\S+\s+\S+\s+(@[^\s<>\[\]();/\\]+)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+                            Match robotNpc = Regex.Match(code, @"^#AutoRun\s+NPC\s+\S+\s+\S+\s+(@[^\s<>\[\]();/\\]+)", Options);
                             if (robotNpc.Success && string.Equals(Path.GetFileName(Path.GetDirectoryName(source ?? "")), "Robot_def", StringComparison.OrdinalIgnoreCase))
                             { folder = "Robot_def"; rel = "RobotManage"; label = robotNpc.Groups[1].Value; break; }
                             // The 996 PC engine knows neither SAVEVAR nor the ESP* commands.
@@ -529,8 +529,8 @@ namespace MirScriptEditor
                             creationKind = CreationKind.TextFile;
                             // Files that a command deletes or copies from must already exist, so
                             // no creation is offered for them.
-                            bool deleteArg = IsDeletionPathCommand(cmd) || cmd == "COPYFILE";
-                            return ResolvePath(source, server, arg, false, false, deleteArg, out file, out reason, out creationRoot);
+                            bool mustExist = IsDeletionPathCommand(cmd) || cmd == "COPYFILE";
+                            return ResolvePath(source, server, arg, false, false, mustExist, out file, out reason, out creationRoot);
                         }
                         Match first = Match.Empty, other = Match.Empty;
                         int end = command.Index + command.Length;
@@ -604,10 +604,10 @@ namespace MirScriptEditor
                 if ((lowerFile == "usercmd.txt" || lowerFile == "usercmds.txt") && !HasLabel(target, label))
                 {
                     // Follow the file that actually defines the selected label.
-                    string fragment = Path.Combine(env, "Market_Def", "QFunction-0.txt");
+                    string qFunctionFile = Path.Combine(env, "Market_Def", "QFunction-0.txt");
                     // The fallback is used only when it defines the label. Otherwise the original
                     // QManage target is kept.
-                    if (HasLabel(fragment, label)) target = fragment;
+                    if (HasLabel(qFunctionFile, label)) target = qFunctionFile;
                 }
                 if (!File.Exists(target))
                 {

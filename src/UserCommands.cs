@@ -437,24 +437,24 @@ namespace MirScriptEditor
             while (start <= column)
             {
                 if (char.IsWhiteSpace(line[start])) { start++; continue; }
-                int begin = start, activeFunction = -1, parentheses = 0;
+                int begin = start, openParen = -1, parentheses = 0;
                 while (start < line.Length)
                 {
-                    char item = line[start];
-                    if (parentheses == 0 && (char.IsWhiteSpace(item) || item == ';' || item == '#' ||
-                        item == '/' && start + 1 < line.Length && line[start + 1] == '/')) { break; }
-                    if (item == '(')
+                    char ch = line[start];
+                    if (parentheses == 0 && (char.IsWhiteSpace(ch) || ch == ';' || ch == '#' ||
+                        ch == '/' && start + 1 < line.Length && line[start + 1] == '/')) { break; }
+                    if (ch == '(')
                     {
-                        if (activeFunction < 0) { activeFunction = start; }
+                        if (openParen < 0) { openParen = start; }
                         parentheses++;
                     }
-                    if (item == ')')
+                    if (ch == ')')
                     {
                         if (parentheses == 0) { return null; }
                         parentheses--;
                     }
                     start++;
-                    if (activeFunction >= 0 && parentheses == 0 && start < line.Length &&
+                    if (openParen >= 0 && parentheses == 0 && start < line.Length &&
                         !char.IsWhiteSpace(line[start]) && line[start] != ';' && line[start] != '#' &&
                         (line[start] != '/' || start + 1 >= line.Length || line[start + 1] != '/')) { return null; }
                 }
@@ -464,7 +464,7 @@ namespace MirScriptEditor
                 if (column >= start) { continue; }
                 // For a token like "Name(1,2)" only "Name" is looked up; the bracketed arguments
                 // are cut off at the first '('.
-                string word = line.Substring(begin, (activeFunction < 0 ? start : activeFunction) - begin);
+                string word = line.Substring(begin, (openParen < 0 ? start : openParen) - begin);
                 Dictionary<string, CommandInfo> parameters;
                 // Each engine's map dictionary is read once and cached for the process. An engine
                 // with no map file returns null and is not cached.
