@@ -37,10 +37,10 @@ namespace MirScriptEditor
                 string target = AiJsonField(raw, "target") as String;
                 string before = AiJsonField(raw, "before") as String;
                 string after = AiJsonField(raw, "after") as String;
-                string program;
+                string snapshot;
                 // Targets must be keys of the snapshots passed in, so an edit can only touch a
                 // selected document.
-                if (target == null || !snapshots.TryGetValue(target, out program) || before == null || after == null) throw new InvalidDataException("AI 修改建议包含未选中的目标或缺少文本字段。");
+                if (target == null || !snapshots.TryGetValue(target, out snapshot) || before == null || after == null) throw new InvalidDataException("AI 修改建议包含未选中的目标或缺少文本字段。");
                 // The 60000-character cap counts the combined "after" length across all entries,
                 // not each entry alone.
                 total += after.Length;
@@ -48,11 +48,11 @@ namespace MirScriptEditor
                 // An empty "before" can only target an empty snapshot, where the edit inserts at
                 // offset 0. Against non-empty text it has no single position, so it maps to -1 and
                 // is rejected.
-                int index = before.Length == 0 ? (program.Length == 0 ? 0 : -1) : program.IndexOf(before, StringComparison.Ordinal);
+                int index = before.Length == 0 ? (snapshot.Length == 0 ? 0 : -1) : snapshot.IndexOf(before, StringComparison.Ordinal);
                 // A non-empty "before" must occur exactly once in the snapshot. The second search
                 // starts one character past the first hit, so overlapping repeats also count: "aa"
                 // in "aaa" is found at 0 and again at 1, and is rejected.
-                if (index < 0 || (before.Length != 0 && program.IndexOf(before, index + 1, StringComparison.Ordinal) >= 0)) throw new InvalidDataException("AI 修改的原文未找到或不是唯一位置。");
+                if (index < 0 || (before.Length != 0 && snapshot.IndexOf(before, index + 1, StringComparison.Ordinal) >= 0)) throw new InvalidDataException("AI 修改的原文未找到或不是唯一位置。");
                 // A no-op edit is dropped only after its target and uniqueness have been
                 // validated, so a bad no-op still rejects the whole response.
                 if (before == after) continue;
@@ -498,12 +498,12 @@ namespace MirScriptEditor
                 if (debit.Success)
                 {
                     int amount;
-                    string selected = debit.Groups[1].Success ? debit.Groups[1].Value : "GOLD";
+                    string currency = debit.Groups[1].Success ? debit.Groups[1].Value : "GOLD";
                     // Only the first matching debit is recorded. It must come after a popup, use
                     // the condition's currency (TAKE defaults to GOLD), and be at least the
                     // threshold. For example, CHECKGOLD < 100 followed by GOLD - 100 qualifies,
                     // but GOLD - 99 does not.
-                    if (_simpleActions && _popupLine != 0 && _debitLine == 0 && int.TryParse(debit.Groups[2].Value, out amount) && amount >= _threshold && string.Equals(selected, _currency, StringComparison.OrdinalIgnoreCase)) _debitLine = line;
+                    if (_simpleActions && _popupLine != 0 && _debitLine == 0 && int.TryParse(debit.Groups[2].Value, out amount) && amount >= _threshold && string.Equals(currency, _currency, StringComparison.OrdinalIgnoreCase)) _debitLine = line;
                     return;
                 }
                 if (give.Success)
