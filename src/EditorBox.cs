@@ -1482,8 +1482,8 @@ namespace MirScriptEditor
             while (start > 0 && _shadow[start - 1] != '\n' && _shadow[start - 1] != '\r') start--;
             while (end < _shadow.Length && _shadow[end] != '\n' && _shadow[end] != '\r') end++;
             string line = _shadow.ToString(start, end - start);
-            string gap = end < _shadow.Length ? _shadow[end].ToString() : "\n";
-            if (gap == "\r" && end + 1 < _shadow.Length && _shadow[end + 1] == '\n') gap = "\r\n";
+            string lineBreak = end < _shadow.Length ? _shadow[end].ToString() : "\n";
+            if (lineBreak == "\r" && end + 1 < _shadow.Length && _shadow[end + 1] == '\n') lineBreak = "\r\n";
 
             var box = (HistoryBox)_rtb;
             int beforeStart = _rtb.SelectionStart, beforeLength = _rtb.SelectionLength;
@@ -1492,8 +1492,8 @@ namespace MirScriptEditor
             try
             {
                 box.Select(end, 0);
-                box.SelectedText = gap + line;
-                box.Select(end + gap.Length + caret - start, 0);
+                box.SelectedText = lineBreak + line;
+                box.Select(end + lineBreak.Length + caret - start, 0);
             }
             finally { box.EndEdit(); }
             // The recorded after-state becomes the caret in the new line, so redo returns there.
